@@ -1,0 +1,6 @@
+using Briraria.Carma.Cryptography.PKI;
+
+namespace Briraria.Carma.Cryptography
+{
+    using static AppDataObjects;
+}

@@ -1,0 +1,17 @@
+/*
+ * Defines how many certificates a signature includes: none, only the signer's, or the full chain.
+ */
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using BCrypt = Briraria.Carma.Cryptography.BouncyCastle;
+
+namespace Briraria.Carma.Cryptography
+{
+    public enum CertInclude
+    {
+        No = 0,
+        OnlyEndCert = 1,
+        FullChain =2
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
+using System.Security.Cryptography.X509Certificates;
+using BCrypt = Briraria.Carma.Cryptography.BouncyCastle;
+using Oid = System.ValueTuple<string, string>;
+using System.Xml.Serialization;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Runtime.ConstrainedExecution;
+
+namespace Briraria.Carma.Cryptography
+{
+}
