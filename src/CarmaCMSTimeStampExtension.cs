@@ -150,7 +150,7 @@ namespace Briraria.Carma.Cryptography
                             this.HashAlg = value;
                             break;
                         case "HashValue":
-                            this.HashValue = Hex.DecodeHexString(value);
+                            this.HashValue = Client.Helpers.ConvertUtils.StringToByteArrayFastest(value);
                             break;
                         case "Serial":
                             this.Serial = value;

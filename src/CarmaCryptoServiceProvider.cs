@@ -125,7 +125,7 @@ namespace Briraria.Carma.Cryptography
         {
             // The stream becomes one byte array first, so stream input is always signed by the
             // byte-array overload in a single SignRaw call.
-            var data = Xml.Utils.ReadAllBytes(inputStreamData);
+            var data = Client.Helpers.DataStreamHelper.ReadAllBytes(inputStreamData);
             return SignData(data, certificate, hashAlgorithm);
         }
 
@@ -191,7 +191,7 @@ namespace Briraria.Carma.Cryptography
         {
             // The stream is read into a byte array and passed to the byte-array HashData, so the
             // event and the default-context behaviour described there apply here too.
-            var data = Xml.Utils.ReadAllBytes(inputStreamData);
+            var data = Client.Helpers.DataStreamHelper.ReadAllBytes(inputStreamData);
             return HashData(data, algorithmIdentifierType, algorithmIdentifier);
         }
 
@@ -347,7 +347,7 @@ namespace Briraria.Carma.Cryptography
         {
             // Stream input is read into memory, and verification then always runs on a full byte
             // array in the core overload.
-            var data = Xml.Utils.ReadAllBytes(inputStreamData);
+            var data = Client.Helpers.DataStreamHelper.ReadAllBytes(inputStreamData);
             return VerifyData(data, signatureValue, cert, out errorMsg, hashAlgorithm);
         }
 
@@ -371,7 +371,7 @@ namespace Briraria.Carma.Cryptography
         {
             // This goes through the string-certificate overload, so certRawData must be Base64
             // text; it is decoded there before the certificate is built.
-            var data = Xml.Utils.ReadAllBytes(inputStreamData);
+            var data = Client.Helpers.DataStreamHelper.ReadAllBytes(inputStreamData);
             return VerifyData(data, signatureValue, certRawData, out errorMsg, hashAlgorithm);
         }
 

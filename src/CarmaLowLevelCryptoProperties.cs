@@ -2,5 +2,4 @@ using Briraria.Carma.Cryptography.PKI;
 
 namespace Briraria.Carma.Cryptography
 {
-    using static AppDataObjects;
 }

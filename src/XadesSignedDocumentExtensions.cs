@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
-using BCrypt = Briraria.Carma.Cryptography.BouncyCastle;
 using Oid = System.ValueTuple<string, string>;
 using System.Xml.Serialization;
 using System.Net.Http;

@@ -168,9 +168,9 @@ namespace Briraria.Carma.Cryptography.Client
                     result.AttributesTags.ToDictionary(k => k.Key, k => (object)k.Value);                
             }
 
-            if (dictionary.TryGetValue("Extensions", out var extensions) && extensions is List<object> extensionsList)
+            if (dictionary.TryGetValue("Extensions", out var extensions) && extensions is Dictionary<string, object> extensionsList)
             {
-                var dictList = extensionsList.OfType<Dictionary<string, object>>().ToList();
+                var dictList = extensionsList.Values.OfType<Dictionary<string, object>>().ToList();
                 result.Extensions = dictList.Select(e => e.ToCertExtension()).ToArray();
             }
 

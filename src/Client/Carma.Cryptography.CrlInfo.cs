@@ -96,9 +96,9 @@ namespace Briraria.Carma.Cryptography.Client
                 result.m_RevokedCertsId = revokedCertsBytes.Select(p => (string)p).ToList();
             }
 
-            if (dictionary.TryGetValue("Extensions", out var extensions) && extensions is List<object> extensionsList)
+            if (dictionary.TryGetValue("Extensions", out var extensions) && extensions is Dictionary<string, object> extensionsList)
             {
-                var dictList = extensionsList.OfType<Dictionary<string, object>>().ToList();
+                var dictList = extensionsList.Values.OfType<Dictionary<string, object>>().ToList();
                 result.Extensions = dictList.Select(e => e.ToCertExtension()).ToArray();
             }
 

@@ -1,4 +1,3 @@
-using Briraria.Carma.Cryptography.Common;
 using System;
 using System.IO;
 using System.Linq;
@@ -8,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Briraria.Carma.Cryptography.Client.Converters;
-using Briraria.Carma.Cryptography.Client.Extensions;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Microsoft.CSharp.RuntimeBinder;
@@ -22,7 +20,7 @@ namespace Briraria.Carma.Cryptography.Client
         {
             var req = this.GetRequestObj(caMode.mode_setcert2, false);
             dynamic res = await this.RequestJsonBinAsync(req, cert, token);
-            var carr = (object[])this.ResultArrayToObjectArray(
+            var carr = (object[])ResultArrayToObjectArray(
                 res.Res[JsonTokens.certInfos.ToString()]);
 
             return carr.Select(p => CertInfo.ParseDictionary(
@@ -53,7 +51,7 @@ namespace Briraria.Carma.Cryptography.Client
             var client = new HttpClient();
             client.DefaultRequestHeaders.Add("Accept", "application/json");
 
-            var var = this.GetRequestObjForAction(caMode.mode_recive_file);
+            var var = this.GetRequestObj(caMode.mode_recive_file);
             string resString = JsonConvert.SerializeObject(var);
             client.DefaultRequestHeaders.Add(JsonTokens.request.ToString(),
                 resString);
@@ -62,7 +60,7 @@ namespace Briraria.Carma.Cryptography.Client
             var VarString = Convert.ToBase64String(VarBytes);
 
             var content = new MultipartFormDataContent();
-            content.Add(new ByteArrayContent(data.ToByteArray()),
+            content.Add(new ByteArrayContent(Helpers.DataStreamHelper.ReadAllBytes(data)),
                 JsonTokens.file.ToString());
 
             HttpResponseMessage responseMessage =

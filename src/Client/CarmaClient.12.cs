@@ -1,4 +1,3 @@
-using Carma.Cryptography;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;

@@ -168,6 +168,7 @@ namespace Briraria.Carma.Cryptography.Client
 			dynamic o = GetRequestObjStream(caMode.mode_streamsign);
 			o.certInclude = certInclude;
 			o.isAttached = isAttached;
+			o.addSigner = addSigner;
 
 			//подпись передается только для отсоединенного режима, чтобы добавить к нему еще одного signer'а
 			if (!isAttached)
@@ -222,6 +223,7 @@ namespace Briraria.Carma.Cryptography.Client
 			dynamic o = GetRequestObjStream(caMode.mode_streamsign);
 			o.certInclude = certInclude;
 			o.isAttached = isAttached;
+			o.addSigner = addSigner;
 
 			//подпись передается только для отсоединенного режима, чтобы добавить к нему еще одного signer'а
 			if (!isAttached)

@@ -9,7 +9,7 @@ using Briraria.Carma.Cryptography.Client.Helpers;
 
 namespace Briraria.Carma.Cryptography.Client
 {
-    public class CarmaClient : CarmaClientBase
+    public partial class CarmaClient : CarmaClientBase
     {
         #region SignAC
         public Stream SignAC(Stream data, string certId, byte[] attrCert)
@@ -44,7 +44,7 @@ namespace Briraria.Carma.Cryptography.Client
                 request.senderCertId = certId;
                 request.attrCert = Convert.ToBase64String(attrCert);
 
-                result = await RequestJsonStreamOutputStreamAsync(data, request, token);
+                result = (await RequestJsonStreamOutputStreamAsync(request, data, token)).OutStream;
 
                 return result;
             }
@@ -193,8 +193,8 @@ namespace Briraria.Carma.Cryptography.Client
 
             request.isAttached = signature == null || signature.Length == 0;
 
-            var resultObj = await RequestJsonBinStreamOutputDataAsync(data, request, token);
-            var results = (object[])ResultArrayToObjectArray(resultObj["signInfo"]);
+            var resultObj = await RequestJsonBinStreamOutputDataAsync(request, data, token);
+            var results = (object[])ResultArrayToObjectArray(resultObj.Res["signInfo"]);
             return results.Select(i => SignInfo.ParseDictionary(SJsonConverter.ToDictionaryRecursive((JObject)i))).ToArray();
         }
 
@@ -263,7 +263,7 @@ namespace Briraria.Carma.Cryptography.Client
         }
 
         public byte[] GetSignedData(Stream attachedSignature)
-            => GetSignedDataStream(attachedSignature).ReadAllBytes();
+            => DataStreamHelper.ReadAllBytes(GetSignedDataStream(attachedSignature));
 
         public Stream GetSignedDataStream(Stream attachedSignature)
         {

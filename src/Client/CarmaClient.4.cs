@@ -84,9 +84,9 @@ namespace Briraria.Carma.Cryptography.Client
             request.senderCertId = senderCertId;
             request.recipientCertId = String.Join(";", recipientsCertIds);
 
-            (string, Stream) response = await this.RequestJsonStreamOutputStreamAsync(request, data, token);
-            // Only the stream (Item2) is returned, and the string in Item1 is dropped.
-            return response.Item2;
+            CarmaResponseJsonModel response = await this.RequestJsonStreamOutputStreamAsync(request, data, token);
+            // Only the stream is returned, and the reply object is dropped.
+            return response.OutStream;
         }
 
 
@@ -138,8 +138,8 @@ namespace Briraria.Carma.Cryptography.Client
             dynamic request = this.GetRequestObjStream(caMode.mode_streamdecode);
             request.recipientCertId = recipientCertId;
 
-            (string, Stream) response = await this.RequestJsonStreamOutputStreamAsync(request, data, token);
-            return response.Item2;
+            CarmaResponseJsonModel response = await this.RequestJsonStreamOutputStreamAsync(request, data, token);
+            return response.OutStream;
         }
 
         public byte[] Decrypt(Byte[] data, string recipientCertId)

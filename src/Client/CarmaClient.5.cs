@@ -70,12 +70,12 @@ namespace Briraria.Carma.Cryptography.Client
                 requestObj.hashAlg = hashAlg;
             }
 
-            var responseObj = await RequestJsonBinAsync(requestObj, data);
+            var responseObj = await RequestJsonBinAsync(requestObj, Helpers.DataStreamHelper.ReadAllBytes(data), token);
 
             //когда поток не нужен закрываем его
             data.Close();
 
-            JObject verifyResult = responseObj["verifyResult"];
+            JObject verifyResult = responseObj.Res["verifyResult"];
             return VerifyResult.ParseDictionary(verifyResult.ToDictionaryRecursive());
         }
 
@@ -131,12 +131,12 @@ namespace Briraria.Carma.Cryptography.Client
             //вызов вспомогательной функции
             var requestObj = GetRequestObj(caMode.mode_getreciplist);
 
-            var responiseObj = await RequestJsonBinAsync(requestObj, streamData);
+            var responiseObj = await RequestJsonBinAsync(requestObj, Helpers.DataStreamHelper.ReadAllBytes(streamData), token);
 
             //когда поток не нужен закрываем его
             streamData.Close();
 
-            return ResultArrayToStringArray(responiseObj["certificates"]);
+            return ResultArrayToStringArray(responiseObj.Res["certificates"]);
         }
 
         /// <summary>
@@ -188,9 +188,9 @@ namespace Briraria.Carma.Cryptography.Client
             //вызов вспомогательной функции
             var requestObj = GetRequestObj(caMode.mode_setcert2);
 
-            var responseObj = await RequestJsonBinAsync(requestObj, cert);
+            var responseObj = await RequestJsonBinAsync(requestObj, cert, token);
 
-            object[] infos = ResultArrayToObjectArray(responseObj["certInfos"]);
+            object[] infos = ResultArrayToObjectArray(responseObj.Res["certInfos"]);
             return infos.Select(p => CertInfo.ParseDictionary(((JObject)p).ToDictionaryRecursive())).ToArray();
         }
 
@@ -238,9 +238,9 @@ namespace Briraria.Carma.Cryptography.Client
             System.Threading.CancellationToken token = default(System.Threading.CancellationToken))
         {
             var requestObj = GetRequestObj(caMode.mode_parseAttrCert);
-            var responseObj = await RequestJsonBinAsync(requestObj, cert);
+            var responseObj = await RequestJsonBinAsync(requestObj, cert, token);
 
-            return AttrCertInfo.ParseDictionary(((JObject)responseObj["attrCertInfo"]).ToDictionaryRecursive());
+            return AttrCertInfo.ParseDictionary(((JObject)responseObj.Res["attrCertInfo"]).ToDictionaryRecursive());
         }
     }
 }

@@ -89,7 +89,7 @@ namespace Briraria.Carma.Cryptography.Client
             byte[] key = null;
             dynamic req = GetRequestObj(caMode.mode_getAsn1Structure, false);
 
-            RequestJsonBinOutputData(req, data, ref key);
+            RequestJsonBinOutputData(req, data, out key);
 
             return key;
         }
@@ -100,7 +100,7 @@ namespace Briraria.Carma.Cryptography.Client
             dynamic req = GetRequestObj(caMode.mode_checkEncapTSP, false);
 
             byte[] key = null;
-            RequestJsonBinOutputData(req, timeStamp, ref key);
+            RequestJsonBinOutputData(req, timeStamp, out key);
 
             return TstInfo.ParseDictionary(
                 JObject.Parse(Encoding.Unicode.GetString(key)).ToDictionaryRecursive());

@@ -4,20 +4,15 @@ using System.Linq;
 using System.Web;
 using System.IO;
 using System.Threading.Tasks;
-using Briraria.Carma.Cryptography.Client.Global;
 using Briraria.Carma.Cryptography.Client.Converters;
 
 #if CARMA_CRYPTO_ENABLED
-using Briraria.Carma.Cryptography.Client.Security;
 #endif
 #if CARMA_COMPRESSION_ENABLED
-using Briraria.Carma.Cryptography.Client.Compression;
 #endif
 
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using Briraria.Carma.Cryptography.Client.Exceptions;
-using Briraria.Carma.Cryptography.Client.Models;
 using static Briraria.Carma.Cryptography.Client.CarmaClientBase;
 #endregion
 

@@ -16,7 +16,7 @@ namespace Briraria.Carma.Cryptography.Client
         /// <returns>an array of the certificates identifier found in the store</returns>
         public async Task<string[]> GetCertIds(CarmaStoreNameAddress storeAddress,CancellationToken token)
         {
-            dynamic request = GetRequestObj(caMode.mode_enumcert, dynData: false);
+            dynamic request = GetRequestObj(caMode.mode_enumcert, streamed: false);
             request.storeAddress = storeAddress;
 
             var res = await RequestJsonAsync(request, token);

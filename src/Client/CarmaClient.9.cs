@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
-using Briraria.Carma.Cryptography.Client.Exceptions;
 
 namespace Briraria.Carma.Cryptography.Client
 {
@@ -15,6 +14,11 @@ namespace Briraria.Carma.Cryptography.Client
     /// </summary>
     public partial class CarmaClient : CarmaClientBase
     {
+        /// <summary>
+        /// Хранилище, выбранное сертификатом (CarmaX509Certificate.SelectStore); null - CurrentUser
+        /// </summary>
+        public PKI.CarmaX509Store CurrentCertStore { get; set; }
+
         /// <summary>
         /// Устанавливает хранилище ключей WindiwsCertsStore
         /// </summary>
@@ -99,6 +103,7 @@ namespace Briraria.Carma.Cryptography.Client
             if(CurrentCertStore != null)
                 request.storeAddress = CurrentCertStore.Location + "|" + CurrentCertStore.Name + "|5000";
             request.storeAddress = "CurrentUser|";
+            request.data = Helpers.BrirariaBase64Utils.ToBase64(streamData);
             request.checkValidity = false;
             var response = await RequestJsonAsync(request, token);
             string[] ret = ResultArrayToStringArray(response.Res,

@@ -17,7 +17,7 @@ namespace Briraria.Carma.Cryptography.Client
 			string location,
 			string address)
 		{
-			var req = GetRequestObj(caMode.mode_enumstore, injectSenderCert: false);
+			var req = GetRequestObj(caMode.mode_enumstore, streamed: false);
 			req.storeAddress = new
 			{
 				location = location,
@@ -37,7 +37,7 @@ namespace Briraria.Carma.Cryptography.Client
 			string address,
 			CancellationToken token = default)
 		{
-			var req = GetRequestObj(caMode.mode_enumstore, injectSenderCert: false);
+			var req = GetRequestObj(caMode.mode_enumstore, streamed: false);
 			req.storeAddress = new
 			{
 				location = location,
@@ -45,7 +45,7 @@ namespace Briraria.Carma.Cryptography.Client
 				port = ""
 			};
 			var result = await RequestJsonAsync(req, token);
-			string[] storesAddress = ResultArrayToStringArray(result["stores"]);
+			string[] storesAddress = ResultArrayToStringArray(result.Res["stores"]);
 			return storesAddress;
 		}
 
@@ -56,7 +56,7 @@ namespace Briraria.Carma.Cryptography.Client
 		/// </summary>
 		public string[] EnumCertificates(CarmaStoreNameAddress storeAddress)
 		{
-			var req = GetRequestObj(caMode.mode_enumcert, injectSenderCert: false);
+			var req = GetRequestObj(caMode.mode_enumcert, streamed: false);
 			req.storeAddress = storeAddress;
 			var result = RequestJson(req);
 			string[] certsName = ResultArrayToStringArray(result["certificates"]);
@@ -70,10 +70,10 @@ namespace Briraria.Carma.Cryptography.Client
 			CarmaStoreNameAddress storeAddress,
 			CancellationToken token = default)
 		{
-			var req = GetRequestObj(caMode.mode_enumcert, injectSenderCert: false);
+			var req = GetRequestObj(caMode.mode_enumcert, streamed: false);
 			req.storeAddress = storeAddress;
 			var result = await RequestJsonAsync(req, token);
-			string[] certsName = ResultArrayToStringArray(result["certificates"]);
+			string[] certsName = ResultArrayToStringArray(result.Res["certificates"]);
 			return certsName;
 		}
 
@@ -82,7 +82,7 @@ namespace Briraria.Carma.Cryptography.Client
 		/// </summary>
 		public CertInfo GetCertInfo(string certId, bool checkValidity = true)
 		{
-			var req = GetRequestObj(caMode.mode_getcertinfo2, injectSenderCert: false);
+			var req = GetRequestObj(caMode.mode_getcertinfo2, streamed: false);
 			req.senderCertId = certId;
 			req.needExtraction = checkValidity;
 
@@ -98,7 +98,7 @@ namespace Briraria.Carma.Cryptography.Client
 			string[] certIds,
 			bool checkValidity = true)
 		{
-			var req = GetRequestObj(caMode.mode_getcertinfo2multy, injectSenderCert: false);
+			var req = GetRequestObj(caMode.mode_getcertinfo2multy, streamed: false);
 			req.senderCertId = string.Join(";", certIds);
 			req.needExtraction = checkValidity;
 			var resultsJson = RequestJson(req);
@@ -129,12 +129,12 @@ namespace Briraria.Carma.Cryptography.Client
 			if (certIds==null || certIds.Length==0)
 				return new CertInfo[0];
 
-			var req = GetRequestObj(caMode.mode_getcertinfo2multy, injectSenderCert: false);
+			var req = GetRequestObj(caMode.mode_getcertinfo2multy, streamed: false);
 			req.senderCertId = string.Join(";", certIds);
 			req.needExtraction = checkValidity;
 			var resultsJson = await RequestJsonAsync(req, token);
 
-			object[] resultArray = ResultArrayToObjectArray(resultsJson["certInfos"]);
+			object[] resultArray = ResultArrayToObjectArray(resultsJson.Res["certInfos"]);
 			var certInfoJsonList = new List<CertInfo>();
 			try
 			{

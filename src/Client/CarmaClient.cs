@@ -51,6 +51,13 @@ namespace Briraria.Carma.Cryptography.Client {
             return CarmaClient.ResultArrayToObjectArray(array).Select(o => o.ToString()).ToArray();
         }
 
+        /// <summary>
+        /// Значения полей names объекта результата в виде строк
+        /// </summary>
+        public static string[] ResultArrayToStringArray(dynamic obj, params string[] names) {
+            return names.Select(n => (string)obj[n]?.ToString()).ToArray();
+        }
+
         public static object[] ResultArrayToObjectArray(dynamic array) {
             if (CarmaClient.IsMono()) {
                 return array.ToArray();
@@ -150,7 +157,7 @@ namespace Briraria.Carma.Cryptography.Client {
             }
         }
 
-        internal ExpandoObject GetRequestObj(caMode mode, bool streamed = false) {
+        internal dynamic GetRequestObj(caMode mode, bool streamed = false) {
             dynamic request = new ExpandoObject();
             request.mode = mode;
             request.clientId = ClientId;
@@ -164,7 +171,7 @@ namespace Briraria.Carma.Cryptography.Client {
             return request;
         }
 
-        internal ExpandoObject GetRequestObjStream(caMode mode) {
+        internal dynamic GetRequestObjStream(caMode mode) {
             return GetRequestObj(mode, true);
         }
 

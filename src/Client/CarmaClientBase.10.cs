@@ -11,13 +11,16 @@ namespace Briraria.Carma.Cryptography.Client
 {
     public abstract partial class CarmaClientBase : IDisposable
     {
+        /// <summary>Each request opens and closes its own connection: nothing is held between calls.</summary>
+        public void Dispose() { }
+
         internal dynamic RequestJsonBinStreamOutputData(dynamic obj, Stream stream, ref byte[] outData, bool finalAfterStreamEnd = true)
         {
             Stream dSteam = stream;
             dynamic res = null; //Request JSON
-            byte[] cBuff = new byte[this._streamBufferSize];
+            byte[] cBuff = new byte[_streamBufferSize];
             int cBuffSize = 0;
-            byte[] cData = new byte[this._streamBufferSize];
+            byte[] cData = new byte[_streamBufferSize];
             int cSizeRead = 0;
             //Receive main data and stream output
             obj.streamFinalChunk = false;

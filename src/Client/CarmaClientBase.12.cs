@@ -18,10 +18,10 @@ namespace Briraria.Carma.Cryptography.Client
         /// </summary>
         /// <param name="obj">Descriptor of method call, updated for each chunk</param>
         /// <param name="stream">The stream holding the data to be sent</param>
-        /// <param name="finalAfterStreamEnd">Marks the last chunk as final when the stream ends</param>
         /// <param name="token">Cancellation token of the requests</param>
+        /// <param name="finalAfterStreamEnd">Marks the last chunk as final when the stream ends</param>
         /// <returns>The response of the service and its output data</returns>
-        private async Task<CarmaResponseJsonModel> SoapRemoteMethodCallAsync(dynamic obj, Stream stream, bool finalAfterStreamEnd, CancellationToken token)
+        internal async Task<CarmaResponseJsonModel> RequestJsonBinStreamOutputDataAsync(dynamic obj, Stream stream, CancellationToken token, bool finalAfterStreamEnd = true)
         {
             dynamic carmaResp = null;
             byte[] fileData = Array.Empty<byte>();

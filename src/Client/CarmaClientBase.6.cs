@@ -10,12 +10,8 @@ using Newtonsoft.Json;
 
 namespace Briraria.Carma.Cryptography.Client
 {
-    public abstract class CarmaClientBase
+    public abstract partial class CarmaClientBase
     {
-        protected JsonSerializerSettings _settings;
-        protected string _accessToken;
-        protected string _url;
-
 
         internal async Task<CarmaResponseJsonModel> RequestJsonBinOutputDataAsync(dynamic obj, byte[] inFileData, CancellationToken token)
         {

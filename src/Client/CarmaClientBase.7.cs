@@ -5,10 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using Briraria.Carma.Cryptography.Parameters;
 using Briraria.Carma.Cryptography.Client.CarmaRequest;
-using Briraria.Carma.Cryptography.LocalUtilities.CryptoStream;
-using Briraria.Carma.Cryptography.Data;
 using Newtonsoft.Json.Linq;
 
 namespace Briraria.Carma.Cryptography.Client

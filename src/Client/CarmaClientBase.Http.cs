@@ -1,5 +1,3 @@
-using Briraria.Hermes.Legacy.Std.ServiceHelpers;
-using Briraria.Hermes.Legacy.Std.Utils;
 using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.IO;
@@ -20,7 +18,7 @@ namespace Briraria.Carma.Cryptography.Client
     }
     internal class CarmaResponseJsonModel
     {
-        public object Res { get; set; }
+        public dynamic Res { get; set; }
 
         public byte[] OutData { get; set; }
 

@@ -4,11 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Briraria.Carma.Cryptography.Abstract;
-using Briraria.Carma.Cryptography.Client.Abstract;
-using Briraria.Carma.Cryptography.Client.CarmaHttpApi.V2;
 using Briraria.Carma.Cryptography.Client.Converters;
-using Briraria.Carma.Cryptography.SmevSigner;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -121,7 +117,7 @@ namespace Briraria.Carma.Cryptography.Client
         /// <param name="zip">ZIP archive with DER encoded certificate</param>
         public void Import(byte[] zip)
         {
-            var senderObj = new SenderObj(caMode.mode_import, zip.Length);
+            var senderObj = GetRequestObj(caMode.mode_import);
             RequestJsonBin(senderObj, zip);
         }
 

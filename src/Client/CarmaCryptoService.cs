@@ -62,6 +62,8 @@ namespace Briraria.Carma.Cryptography.Client
         mode_SignHashRaw = 58,
         mode_streamshowsign = 59,
         mode_import = 60,
+        mode_unpack = 61,
+        mode_recive_file = 62,
         mode_streamhash = 63,
         mode_streamcosign = 64,
         mode_parsecert = 65,

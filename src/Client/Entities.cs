@@ -73,4 +73,24 @@ namespace Briraria.Carma.Cryptography.Client
             };
         }
     }
+
+    /// <summary>
+    /// Names of the keys of service requests and replies
+    /// </summary>
+    internal enum JsonTokens
+    {
+        certInfos,
+        attrCertInfo,
+        request,
+        file
+    }
+
+    /// <summary>
+    /// The service's reply: its error code and message
+    /// </summary>
+    internal class response
+    {
+        public int errorCode { get; set; }
+        public string errorMessage { get; set; }
+    }
 }

@@ -94,7 +94,7 @@ namespace Briraria.Carma.Cryptography.Client
             
             mutex.ReleaseMutex();
 
-            MsgStatus status = MsgStatus.Fail;
+            status = MsgStatus.Fail;
             //wait a seponse message
             if (type == MsgType.WaitResult)
             {

@@ -4,7 +4,6 @@
  */
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using BCrypt = Briraria.Carma.Cryptography.BouncyCastle;
 
 namespace Briraria.Carma.Cryptography.Xades
 {
