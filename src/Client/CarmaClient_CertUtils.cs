@@ -105,7 +105,7 @@ namespace Briraria.Carma.Cryptography.Client
             var obj = RequestJson(senderObj);
 
             // file contains base64
-            var fileDataBase64 = obj["fileData"];
+            var fileDataBase64 = (string)obj["fileData"];
             var data = Convert.FromBase64String(fileDataBase64);
 
             return data;
