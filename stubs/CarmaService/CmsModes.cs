@@ -108,12 +108,12 @@ namespace CarmaService
         static string Utf8Value(byte[] der) => AsnDecoder.ReadCharacterString(der, AsnEncodingRules.BER, UniversalTagNumber.UTF8String, out _);
 
         /// <summary>53: a new signature over the data (attached by `isAttached`), or one more signer on the detached
-        /// signature `sendSignData`, or (`addSigner`) on the attached signature that the data is.</summary>
+        /// signature `sendSignData`, or (`addSigner` with `isAttached`) on the attached signature that the data is.</summary>
         ModeReply StreamSign(ModeRequest r)
         {
             var signer = SignerOf(r);
             var cms = Base64Field(r, "sendSignData") is { } signature ? DecodeCms(signature, r.Data)
-                : Flag(r, "addSigner") ? DecodeCms(r.Data, null)
+                : Flag(r, "addSigner") && Flag(r, "isAttached") ? DecodeCms(r.Data, null)
                 : new SignedCms(new ContentInfo(r.Data), !Flag(r, "isAttached"));
             cms.ComputeSignature(signer, true);
             return Bytes(cms.Encode());

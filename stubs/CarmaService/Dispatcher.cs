@@ -15,6 +15,9 @@ namespace CarmaService
         private readonly Dictionary<long, MemoryStream> _streams = new Dictionary<long, MemoryStream>();
         private long _lastStreamId;
 
+        /// <summary>The stream modes gather chunks; the others take their one request as it comes.</summary>
+        private static readonly HashSet<int> StreamModes = new HashSet<int> { 31, 33, 53, 54, 55, 59, 63, 64, 68, 79 };
+
         public CertStores Stores { get; } = new CertStores();
 
         public Dispatcher()
@@ -41,7 +44,7 @@ namespace CarmaService
                 var json = JsonConvert.DeserializeObject<JObject>(text, JsonSettings);
                 var data = zero < 0 ? Array.Empty<byte>() : body.AsSpan(zero + 1).ToArray();
                 var request = new ModeRequest { Mode = (int)json["mode"], Json = json, Data = data };
-                if (json["streamId"] is JValue { Type: not JTokenType.Null } streamId)
+                if (StreamModes.Contains(request.Mode) && json["streamId"] is JValue { Type: not JTokenType.Null } streamId)
                 {
                     long id = (long)streamId;
                     if (json["streamFinalChunk"]?.Value<bool>() != true)
