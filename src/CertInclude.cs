@@ -2,7 +2,6 @@
  * Defines how many certificates a signature includes: none, only the signer's, or the full chain.
  */
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Briraria.Carma.Cryptography

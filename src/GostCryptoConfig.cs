@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Pkcs;
 using System.Xml.Serialization;
 using Oid = System.ValueTuple<string, string>;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
 using Oid = System.ValueTuple<string, string>;
 using System.Xml.Serialization;

@@ -5,7 +5,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.Serialization.Json;
-using System.Security.Cryptography.Xml;
 using System.Security.Principal;
 using System.Net.Http;
 using Microsoft.Win32;

@@ -32,6 +32,8 @@ namespace SMemCheck
             var smem = new CarmaClient("smem://localhost/carma");
             Check("smem PingService", () => Ping(smem));
             Check("smem EnumStores", () => string.Join(", ", smem.EnumStores("", "")));
+            Check("smem EnumStoresAsync", () => string.Join(", ", smem.EnumStoresAsync("", "").Result));
+            Check("smem CheckVersion (GET)", () => { smem.CheckVersion(); return "ok"; });
             string certId = null;
             Check("smem SetCertWithPrivateKey", () => certId = smem.SetCertWithPrivateKey(Pfx(), Password).First(c => c.HasPrivateKey).CertId);
             var data = System.Text.Encoding.UTF8.GetBytes("Signed over shared memory.");
