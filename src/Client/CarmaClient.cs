@@ -60,7 +60,7 @@ namespace Briraria.Carma.Cryptography.Client {
 
         public static object[] ResultArrayToObjectArray(dynamic array) {
             if (CarmaClient.IsMono()) {
-                return array.ToArray();
+                return Enumerable.ToArray<object>(array);
             } else {
                 return array.ToObject<List<object>>().ToArray();
             }

@@ -94,7 +94,7 @@ namespace Briraria.Carma.Cryptography.Client
             
             mutex.ReleaseMutex();
 
-            status = MsgStatus.Fail;
+            MsgStatus respStatus = MsgStatus.Fail;
             //wait a seponse message
             if (type == MsgType.WaitResult)
             {
@@ -102,12 +102,12 @@ namespace Briraria.Carma.Cryptography.Client
                 while (!wait)
                 {
                     mutex.WaitOne();
-                    status = GetStatus(stream);
-                    if (status == MsgStatus.Ok || status == MsgStatus.Response)
+                    respStatus = GetStatus(stream);
+                    if (respStatus == MsgStatus.Ok || respStatus == MsgStatus.Response)
                         wait = true;
                     mutex.ReleaseMutex();
                 }
-                if (status == MsgStatus.Response)
+                if (respStatus == MsgStatus.Response)
                     ResponseReceived?.Invoke(this);
             }
         }

@@ -49,6 +49,7 @@ namespace Briraria.Carma.Cryptography.Client
 
             byte[] result = null;
             SMemMessage message = new SMemMessage(mmfvs, mutex);
+            message.status = MsgStatus.Ready;
             message.type = MsgType.WaitResult;
             message.side = 1; // 0 - wait response - sekation in watching, 1 - initialized - go sekation for write
             
@@ -59,7 +60,6 @@ namespace Briraria.Carma.Cryptography.Client
                 while ((readed = stream.Read(buffer, 0, SMemMessage.MaxBufferSize)) > 0)
                 {
                     message.data = buffer.Take(readed).ToArray();
-                    message.status = MsgStatus.Ready; // после Write здесь статус ответа сервиса (Ok)
                     if (stream.Position == stream.Length)
                     {
                         message.mode = MsgTransmission.End;

@@ -65,7 +65,8 @@ namespace SMemCheck
             catch (Exception e)
             {
                 _failures++;
-                Console.WriteLine("FAIL " + name + ": " + e);
+                var cause = e.GetBaseException();
+                Console.WriteLine("FAIL " + name + ": " + cause.GetType().Name + ": " + cause.Message + " " + cause.StackTrace?.Split('\n')[0].Trim());
             }
         }
 
