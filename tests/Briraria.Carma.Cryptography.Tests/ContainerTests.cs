@@ -1,0 +1,89 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Briraria.Carma.Cryptography.PKI;
+using Xunit;
+
+namespace Briraria.Carma.Cryptography.Tests
+{
+    [Collection("service")]
+    public class ContainerTests
+    {
+        private static readonly byte[] Data = Encoding.UTF8.GetBytes("The contract.");
+        private readonly ServiceFixture service;
+        private readonly CarmaX509Certificate signer;
+        private readonly CarmaX509Certificate second;
+
+        public ContainerTests(ServiceFixture service)
+        {
+            this.service = service;
+            var my = new CarmaX509Store(CarmaStoreLocation.CurrentUser, "My");
+            signer = new CarmaX509Certificate(service.SignerId, my, null);
+            second = new CarmaX509Certificate(service.SecondId, my, null);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SignaturesAndCoSignaturesAreAddedAndLoaded(bool attached)
+        {
+            var container = CarmaCMSSignatureContainer.CreateNew(Data, attached);
+            var first = container.AddSignature("First", "urn:c:1", signer);
+            Assert.Equal(("First", "urn:c:1", service.SignerId), (first.Comment, first.URI, first.Certificate.CertID));
+            Assert.True(first.IsValid && first.IsCertValid);
+            var added = container.AddSignature("Second", null, second);
+            Assert.Equal(service.SecondId, added.Certificate.CertID);
+            Assert.Equal(new[] { first, added }, container.Signatures);
+
+            var co = added.AddCoSignature(null, null, signer);
+            Assert.Equal(new[] { co }, added.CoSignatures);
+            Assert.True(co.IsCoSignature && co.IsValid);
+            Assert.Same(added, co.ParentSignature);
+            Assert.Equal(service.SignerId, co.Certificate.CertID);
+            Assert.Empty(first.CoSignatures);
+            SignTests.Checked(container.SignatureData, attached ? null : Data);
+
+            var loaded = new CarmaCMSSignatureContainer();
+            if (attached)
+                loaded.Load(container.SignatureData);
+            else
+                loaded.Load(container.SignatureData, Data);
+            Assert.Equal(attached, loaded.IsAttached);
+            Assert.Equal(Data, loaded.SignedData);
+            Assert.Equal(container.Signatures.Select(s => s.Id), loaded.Signatures.Select(s => s.Id));
+            Assert.Equal(co.Id, loaded.Signatures[1].CoSignatures.Single().Id);
+        }
+
+        [Fact]
+        public void TimeStampExtensionIsLoaded()
+        {
+            var container = CarmaCMSSignatureContainer.CreateNew(Data, true);
+            container.AddSignature(null, null, signer);
+            var loaded = new CarmaCMSSignatureContainer();
+            loaded.Load(CmsInputs.TimeStamped(container.SignatureData, out _));
+            var stamp = Assert.IsType<CarmaCMSTimeStampExtension>(loaded.Signatures.Single().Extensions.Single());
+            Assert.Equal(CarmaCMSSignatureExtension.TimeStampExtensionOID, stamp.OID);
+            Assert.Equal("1267", stamp.Serial);
+            Assert.Contains("Carma Test TSA", stamp.TSAName);
+            Assert.Equal(32, stamp.HashValue.Length);
+        }
+
+        [Fact]
+        public void ProviderSignsDataInTheCertificatesStore()
+        {
+            var provider = new CarmaCryptoServiceProvider();
+            var signed = new List<byte[]>();
+            provider.OnDataSigned += (signature, data) => signed.Add(signature);
+            var key = service.Signer.GetRSAPublicKey();
+
+            var value = provider.SignData(Data, signer);
+            Assert.Equal("My", CarmaCryptoServiceContext.DefaultInstance.CarmaClient.CurrentCertStore.Name);
+            Assert.True(key.VerifyData(Data, value, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            Assert.True(key.VerifyData(Data, provider.SignData(new MemoryStream(Data), signer), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            Assert.True(key.VerifyData(Data, provider.SignData(Data, service.SignerId), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            Assert.True(key.VerifyData(Data, provider.SignData(new MemoryStream(Data), service.SignerId), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            Assert.Equal(4, signed.Count);
+            Assert.Equal(value, signed[0]);
+        }
+    }
+}
