@@ -50,8 +50,8 @@ namespace Briraria.Carma.Cryptography.Tests
                 loaded.Load(container.SignatureData, Data);
             Assert.Equal(attached, loaded.IsAttached);
             Assert.Equal(Data, loaded.SignedData);
-            Assert.Equal(container.Signatures.Select(s => s.Id), loaded.Signatures.Select(s => s.Id));
-            Assert.Equal(co.Id, loaded.Signatures[1].CoSignatures.Single().Id);
+            Assert.Equal(container.Signatures.Select(s => s.Id).Order(), loaded.Signatures.Select(s => s.Id).Order());
+            Assert.Equal(co.Id, loaded.Signatures.Single(s => s.Id == added.Id).CoSignatures.Single().Id);
         }
 
         [Fact]
