@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -95,6 +96,14 @@ namespace CarmaService
                 signer.SignedAttributes.Add(Utf8Attribute(OidUri, Str(r, "uri")));
             if (Base64Field(r, "attrCert") is { } attrCert)
                 signer.SignedAttributes.Add(new AsnEncodedData(OidAttrCert, ReadAttrCert(attrCert).GetEncoded()));
+            // The signature image of the client's init string (GSIMAGE="file") goes in as the graph-sign attribute.
+            var image = Regex.Match(Str(r, "extInitParams") ?? "", "GSIMAGE=\"([^\"]*)\"").Groups[1].Value;
+            if (File.Exists(image))
+            {
+                var w = new AsnWriter(AsnEncodingRules.DER);
+                w.WriteOctetString(File.ReadAllBytes(image));
+                signer.SignedAttributes.Add(new AsnEncodedData(OidData, w.Encode()));
+            }
             return signer;
         }
 
@@ -273,6 +282,15 @@ namespace CarmaService
                     case OidComment: info["Comment"] = Utf8Value(value); break;
                     case OidUri: info["Uri"] = Utf8Value(value); break;
                     case OidAttrCert: info["AttrCert"] = AttrCertJson(ReadAttrCert(value)); break;
+                    case OidData:
+                        ((JArray)info["Extensions"]).Add(new JObject
+                        {
+                            ["ExtensionOID"] = OidData,
+                            ["ExtensionName"] = "Graph sign",
+                            ["ExtensionInterpretedString"] = "",
+                            ["ExtensionInterpretedData"] = Convert.ToBase64String(AsnDecoder.ReadOctetString(value, AsnEncodingRules.BER, out _)),
+                        });
+                        break;
                     case OidSigningTime:
                         var time = new Pkcs9SigningTime(value).SigningTime.ToUniversalTime();
                         info["SignTime"] = time.ToLocalTime().ToString(DateFormat);

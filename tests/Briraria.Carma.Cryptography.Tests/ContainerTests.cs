@@ -69,6 +69,20 @@ namespace Briraria.Carma.Cryptography.Tests
         }
 
         [Fact]
+        public void SignatureImageOfTheContextIsAGraphSignExtension()
+        {
+            var image = Path.GetTempFileName();
+            File.WriteAllBytes(image, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+            var context = new CarmaCryptoServiceContext { GraphSignExtensionInitialImageFile = image };
+            context.Init();
+            var container = CarmaCMSSignatureContainer.CreateNew(Data, true, context);
+            var signature = container.AddSignature(null, null, new CarmaX509Certificate(service.SignerId, null, context));
+            var graph = Assert.IsType<CarmaCMSGraphSignExtension>(signature.Extensions.Single());
+            Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(image)), graph.Data);
+            File.Delete(image);
+        }
+
+        [Fact]
         public void ProviderSignsDataInTheCertificatesStore()
         {
             var provider = new CarmaCryptoServiceProvider();
