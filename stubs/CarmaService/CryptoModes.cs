@@ -464,11 +464,7 @@ namespace CarmaService
                 if (ac == null)
                     throw new ServiceFault(ServiceFault.NeedCert, "attribute certificate " + id + " is unknown", id);
             }
-            var info = AttrCertJson(ac);
-            var reply = Reply("attrCertInfo", info);
-            if (!string.IsNullOrEmpty(raw))
-                reply.Json.Merge(info); // GetAttrCertInfoStreamAsync reads the keys from the reply itself
-            return reply;
+            return Reply("attrCertInfo", AttrCertJson(ac));
         }
 
         // ---------------------------------------------------------------- unpack
