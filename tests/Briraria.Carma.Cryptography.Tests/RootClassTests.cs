@@ -87,7 +87,7 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.Throws<CarmaServiceException>(() => cipher.DecryptData(envelope, service.SignerId));
 
             envelope = new CarmaCipher().EncryptData(Data, service.SignerId, new[] { service.SignerId, service.SecondId });
-            Assert.Equal(Data, cipher.DecryptData(envelope, service.SignerId));
+            Assert.Equal(Data, cipher.DecryptData(envelope, service.SecondId));
         }
     }
 }
