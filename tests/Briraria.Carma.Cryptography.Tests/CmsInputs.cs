@@ -29,16 +29,19 @@ namespace Briraria.Carma.Cryptography.Tests
             return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         }
 
+        public const string RoleOid = "2.5.4.72";
+
         /// <summary>An attribute certificate for <paramref name="holder"/> signed with the key of <paramref name="issuer"/>.</summary>
-        public static byte[] AttributeCertificate(X509Certificate2 holder, X509Certificate2 issuer)
+        public static byte[] AttributeCertificate(X509Certificate2 holder, X509Certificate2 issuer, DateTime? notAfter = null)
         {
+            var until = notAfter ?? DateTime.UtcNow.AddYears(1);
             var generator = new X509V2AttributeCertificateGenerator();
             generator.SetHolder(new AttributeCertificateHolder(Bc(holder)));
             generator.SetIssuer(new AttributeCertificateIssuer(Bc(issuer).SubjectDN));
             generator.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddYears(1));
-            generator.AddAttribute(new X509Attribute("2.5.4.72", new DerSequence(new DerUtf8String("signer"))));
+            generator.SetNotBefore(until.AddYears(-2));
+            generator.SetNotAfter(until);
+            generator.AddAttribute(new X509Attribute(RoleOid, new DerSequence(new DerUtf8String("signer"))));
             var key = DotNetUtilities.GetRsaKeyPair(issuer.GetRSAPrivateKey()).Private;
             return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", key)).GetEncoded();
         }

@@ -2,9 +2,6 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Briraria.Carma.Cryptography.Client;
-using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Xunit;
 
@@ -13,7 +10,6 @@ namespace Briraria.Carma.Cryptography.Tests
     [Collection("service")]
     public class CrlAndAttrCertTests
     {
-        private const string RoleOid = "2.5.4.72";
         private readonly ServiceFixture service;
         private readonly CarmaClient client = ServiceFixture.NewClient();
 
@@ -24,21 +20,6 @@ namespace Briraria.Carma.Cryptography.Tests
             var builder = new CertificateRevocationListBuilder();
             builder.AddEntry(revokedSerial, DateTimeOffset.UtcNow.AddHours(-1));
             return builder.Build(issuer, 7, DateTimeOffset.UtcNow.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        }
-
-        /// <summary>An attribute certificate with one role attribute, issued by Root's name and signed by its key.</summary>
-        private byte[] AttrCert(X509Certificate2 holder, DateTime notAfter)
-        {
-            var parser = new X509CertificateParser();
-            var generator = new X509V2AttributeCertificateGenerator();
-            generator.SetHolder(new AttributeCertificateHolder(parser.ReadCertificate(holder.RawData)));
-            generator.SetIssuer(new AttributeCertificateIssuer(parser.ReadCertificate(service.Root.RawData).SubjectDN));
-            generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            generator.SetNotBefore(notAfter.AddDays(-30));
-            generator.SetNotAfter(notAfter);
-            generator.AddAttribute(new X509Attribute(RoleOid, new DerUtf8String("Approver")));
-            var key = DotNetUtilities.GetRsaKeyPair(service.Root.GetRSAPrivateKey()).Private;
-            return generator.Generate(new Asn1SignatureFactory("SHA256WithRSA", key)).GetEncoded();
         }
 
         [Fact]
@@ -73,7 +54,7 @@ namespace Briraria.Carma.Cryptography.Tests
         [Fact]
         public async Task AttributeCertificatesAreParsedAndFound()
         {
-            var ac = AttrCert(service.Signer, DateTime.UtcNow.AddDays(30));
+            var ac = CmsInputs.AttributeCertificate(service.Signer, service.Root);
             var info = client.ParseAttrCert(ac);
             Assert.Equal(ac, info.RawData);
             Assert.Equal("Carma Test Root", info.Issuer);
@@ -84,8 +65,8 @@ namespace Briraria.Carma.Cryptography.Tests
             var bcSigner = new X509CertificateParser().ReadCertificate(service.Signer.RawData);
             Assert.Equal(bcSigner.SerialNumber, new Org.BouncyCastle.Math.BigInteger(info.HolderSerial, 16));
             var role = Assert.Single(info.Attributes);
-            Assert.Equal(RoleOid, role.OidValue);
-            Assert.Contains("Approver", role.FormattedData);
+            Assert.Equal(CmsInputs.RoleOid, role.OidValue);
+            Assert.Contains("signer", role.FormattedData);
             Assert.Equal("Carma Test Root", info.IssuerTags["CN"]);
 
             Assert.Equal(info.Id, (await client.ParseAttrCertAsync(ac)).Id);
@@ -98,7 +79,7 @@ namespace Briraria.Carma.Cryptography.Tests
         [Fact]
         public void ExpiredOrUnknownAttributeCertificatesAreReported()
         {
-            var info = client.ParseAttrCert(AttrCert(service.Second, DateTime.UtcNow.AddDays(-1)));
+            var info = client.ParseAttrCert(CmsInputs.AttributeCertificate(service.Second, service.Root, DateTime.UtcNow.AddDays(-1)));
             Assert.True(info.Expired);
             Assert.True(info.Validity.HasFlag(X509ChainStatusFlags.NotTimeValid));
 
