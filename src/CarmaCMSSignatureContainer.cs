@@ -269,7 +269,7 @@ namespace Briraria.Carma.Cryptography
             certificate.SelectStore();
             // The target signature is chosen by its Index from the last load, and the request
             // includes no certificates.
-            var signedResult = context.CarmaClient.CoSign(SignatureData, certificate.CertID, CertInclude.No, (uint)signature.Index, IsAttached, null, null);
+            var signedResult = context.CarmaClient.CoSign(SignatureData, certificate.CertID, CertInclude.No, (uint)signature.Index, IsAttached, comment, uri);
             ReloadSignature(signedResult);
             // After the reload, ParseCoSignatures on the existing signature object appends the new
             // co-signature last, so it is found here.

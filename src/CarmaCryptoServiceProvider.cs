@@ -85,10 +85,11 @@ namespace Briraria.Carma.Cryptography
         public byte[] SignData(byte[] data, CarmaX509Certificate certificate, CarmaHashAlgorithm hashAlgorithm = null)
         {
             // The certificate's store is selected on the certificate object before signing, and
-            // only its CertID goes to SignRaw; the signature bytes are returned exactly as SignRaw
-            // gives them.
+            // its CertID and the hash algorithm go to SignRaw; the signature bytes are returned
+            // exactly as SignRaw gives them.
             certificate.SelectStore();
-            var signValue = context.CarmaClient.SignRaw(data, certificate.CertID, null);
+            var signValue = context.CarmaClient.SignRaw(data, certificate.CertID,
+                hashAlgorithm != null ? hashAlgorithm.GetCarmaAlgIdentifier() : null);
 
             // Raised only after SignRaw returns. If SignRaw throws, the exception reaches the
             // caller and no event fires. Handlers run synchronously on the calling thread before
@@ -158,11 +159,10 @@ namespace Briraria.Carma.Cryptography
         public byte[] HashData(byte[] data, CarmaHashAlgNameIdentifierType algorithmIdentifierType, object algorithmIdentifier)
         {
             // A fresh CarmaHashAlgorithm is built on every call, so consecutive calls share no
-            // hashing state. No context argument is passed, so this hash goes through
-            // CarmaCryptoServiceContext.DefaultInstance even when this provider was built with
-            // another context. The argument checks happen in that constructor: an empty string, or
+            // hashing state. It is built on this provider's context. The argument checks happen in
+            // that constructor: an empty string, or
             // a non-string identifier for a type other than Certificate, throws ArgumentException.
-            var hashAlg = new CarmaHashAlgorithm(algorithmIdentifierType, algorithmIdentifier);
+            var hashAlg = new CarmaHashAlgorithm(algorithmIdentifierType, algorithmIdentifier, context);
             // ComputeHash runs HashCore over the whole array and then HashFinal, which closes the
             // stream request and returns the digest; an empty array skips the data request, and
             // only the final request is sent.
@@ -190,7 +190,7 @@ namespace Briraria.Carma.Cryptography
         public byte[] HashData(Stream inputStreamData, CarmaHashAlgNameIdentifierType algorithmIdentifierType, object algorithmIdentifier)
         {
             // The stream is read into a byte array and passed to the byte-array HashData, so the
-            // event and the default-context behaviour described there apply here too.
+            // event and the context described there apply here too.
             var data = Client.Helpers.DataStreamHelper.ReadAllBytes(inputStreamData);
             return HashData(data, algorithmIdentifierType, algorithmIdentifier);
         }
@@ -244,7 +244,7 @@ namespace Briraria.Carma.Cryptography
             // The certificate string must be Base64. A malformed value throws FormatException
             // here, outside the try block of the core overload, so it reaches the caller instead
             // of becoming a false result.
-            var cert = new CarmaX509Certificate(Convert.FromBase64String(certBase64RawDataString));
+            var cert = new CarmaX509Certificate(Convert.FromBase64String(certBase64RawDataString), context);
             return VerifyData(data, signatureBase64ValueString, cert, out errorMsg, hashAlgorithm);
         }
 

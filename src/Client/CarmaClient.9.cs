@@ -88,6 +88,7 @@ namespace Briraria.Carma.Cryptography.Client
             massiv[0] = ret[0];
             massiv[1] = ret[1];
             massiv[2] = ret[2];
+            massiv[3] = ret[3];
             return massiv;
         }
         #endregion
@@ -112,6 +113,7 @@ namespace Briraria.Carma.Cryptography.Client
             massiv[0] = ret[0];
             massiv[1] = ret[1];
             massiv[2] = ret[2];
+            massiv[3] = ret[3];
             return massiv;
         }
         #endregion

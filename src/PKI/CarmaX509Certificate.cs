@@ -22,8 +22,11 @@ namespace Briraria.Carma.Cryptography.PKI
         }
 
         /// <param name="rawData">The DER encoding of the certificate.</param>
-        public CarmaX509Certificate(byte[] rawData)
+        /// <param name="cryptoContext">The context to use, or null for the default one.</param>
+        public CarmaX509Certificate(byte[] rawData, CarmaCryptoServiceContext cryptoContext = null)
         {
+            if (cryptoContext != null)
+                context = cryptoContext;
             CertID = context.CarmaClient.SetCert2(rawData)[0].CertId;
         }
 

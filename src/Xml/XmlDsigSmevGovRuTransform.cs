@@ -205,10 +205,17 @@ namespace Briraria.Carma.Cryptography.Xml
 				//Корректировка атрибутов по префиксам
 				foreach (XmlAttribute attr in attributes.Where(p=>!p.Name.StartsWith("xmlns")))
 				{
-					if (!string.IsNullOrEmpty(attr.Prefix))
+					if (!string.IsNullOrEmpty(attr.Prefix) && attr.Prefix != "xml")
 					{
-						string ns = nsOldNsDictionary[attr.Prefix];
+						string ns = attr.NamespaceURI;
 						string prefNew = LookupKey(currentNsDictionary, ns);
+						if (string.IsNullOrEmpty(prefNew))
+						{
+							prefNew = $"ns{nsCounter}";
+							currentNsDictionary.Add(prefNew, ns);
+							(node as XmlElement).SetAttribute($"xmlns:{prefNew}", ns);
+							nsCounter++;
+						}
 						remAtts.Add(attr);
 						XmlAttribute newAttr = node.OwnerDocument.CreateAttribute(prefNew, attr.LocalName, currentNsDictionary[prefNew]);
 						newAttr.Value = attr.Value;

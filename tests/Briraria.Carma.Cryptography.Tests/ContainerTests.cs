@@ -35,8 +35,9 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.Equal(service.SecondId, added.Certificate.CertID);
             Assert.Equal(new[] { first, added }, container.Signatures);
 
-            var co = added.AddCoSignature(null, null, signer);
+            var co = added.AddCoSignature("Counter", "urn:c:2", signer);
             Assert.Equal(new[] { co }, added.CoSignatures);
+            Assert.Equal(("Counter", "urn:c:2"), (co.Comment, co.URI));
             Assert.True(co.IsCoSignature && co.IsValid);
             Assert.Same(added, co.ParentSignature);
             Assert.Equal(service.SignerId, co.Certificate.CertID);
@@ -98,6 +99,10 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.True(key.VerifyData(Data, provider.SignData(new MemoryStream(Data), service.SignerId), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
             Assert.Equal(4, signed.Count);
             Assert.Equal(value, signed[0]);
+            var sha512 = new CarmaHashAlgorithm(CarmaHashAlgNameIdentifierType.OID, "2.16.840.1.101.3.4.2.3");
+            var value512 = provider.SignData(Data, signer, sha512);
+            Assert.True(key.VerifyData(Data, value512, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1));
+            Assert.True(provider.VerifyData(Data, value512, signer, out var error, sha512), error);
         }
     }
 }

@@ -80,9 +80,11 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.Equal(Convert.ToBase64String(message), result[0]);
             Assert.Equal(Data, Convert.FromBase64String(result[1]));
             Assert.Equal(service.Second.RawData, Convert.FromBase64String(result[2]));
+            Assert.Contains("Signature valid: " + service.Second.Subject, result[3]);
 
             result = await client.ProcessDataFssAsync(new MemoryStream(signed.Encode()));
             Assert.Equal(Data, Convert.FromBase64String(result[1]));
+            Assert.StartsWith("Signature valid: " + service.Second.Subject, result[3]);
 
             await Assert.ThrowsAsync<CarmaServiceException>(() => client.ProcessRequestAsync(new MemoryStream(Data)));
         }

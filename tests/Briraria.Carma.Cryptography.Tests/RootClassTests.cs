@@ -59,6 +59,19 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.Contains("Invalid", error);
             Assert.False(provider.VerifyData(Data, signature, new CarmaX509Certificate("0000"), out error));
             Assert.NotEmpty(error);
+
+            using (var other = new CarmaService.CarmaServer(8081, "carmaother"))
+            {
+                other.Start();
+                var otherContext = new CarmaCryptoServiceContext("http://127.0.0.1:8081", "", CarmaCryptoServiceLogMode.NO, "");
+                var elsewhere = new CarmaCryptoServiceProvider(otherContext);
+                var fresh = ServiceFixture.MakeCertificate("CN=Known Elsewhere", service.Root);
+                using (var key = fresh.GetRSAPrivateKey())
+                    Assert.True(elsewhere.VerifyData(Data, key.SignData(Data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1),
+                        Convert.ToBase64String(fresh.RawData), out error), error);
+                Assert.Equal(hash, elsewhere.HashData(Data, CarmaHashAlgNameIdentifierType.Certificate,
+                    new CarmaX509Certificate(fresh.Thumbprint, null, otherContext)));
+            }
         }
 
         [Fact]

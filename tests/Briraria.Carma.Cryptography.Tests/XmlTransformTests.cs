@@ -15,6 +15,8 @@ namespace Briraria.Carma.Cryptography.Tests
             "<ns1:Root xmlns:ns1=\"urn:a\" xmlns:ns2=\"urn:b\" ns2:y=\"2\" c=\"3\" z=\"1\">" +
             "<ns2:Child>text</ns2:Child></ns1:Root>";
 
+        private const string Inherited = "<a:R xmlns:a=\"urn:a\" xmlns:x=\"urn:x\"><a:C x:attr=\"1\" xml:lang=\"ru\"/></a:R>";
+
         private static string Output(object input)
         {
             var transform = new XmlDsigSmevGovRuTransform();
@@ -35,6 +37,7 @@ namespace Briraria.Carma.Cryptography.Tests
         {
             Assert.Equal(Expected, Output(Document()));
             Assert.Equal(Expected, Output(new MemoryStream(Encoding.UTF8.GetBytes(Input))));
+            Assert.Equal("<ns1:R xmlns:ns1=\"urn:a\"><ns1:C xmlns:ns2=\"urn:x\" xml:lang=\"ru\" ns2:attr=\"1\"></ns1:C></ns1:R>", Output(new MemoryStream(Encoding.UTF8.GetBytes(Inherited))));
         }
 
         [Fact]
@@ -42,6 +45,9 @@ namespace Briraria.Carma.Cryptography.Tests
         {
             var nodes = Document().SelectNodes("/*");
             Assert.Equal(Expected, Output(nodes));
+            var document = new XmlDocument();
+            document.LoadXml(Inherited);
+            Assert.Equal("<ns1:C xmlns:ns1=\"urn:a\" xmlns:ns2=\"urn:x\" xml:lang=\"ru\" ns2:attr=\"1\"></ns1:C>", Output(document.DocumentElement.ChildNodes));
         }
 
         [Fact]
