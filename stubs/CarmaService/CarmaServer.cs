@@ -15,7 +15,8 @@ namespace CarmaService
         public CarmaServer(int port = 8080, string pipeName = "carma")
         {
             _port = port;
-            _pipeName = pipeName;
+            // A Windows pipe name ignores case, and the client lower-cases its URL.
+            _pipeName = pipeName.ToLowerInvariant();
         }
 
         public Dispatcher Dispatcher { get; } = new Dispatcher();

@@ -16,7 +16,7 @@ namespace CarmaService
         private long _lastStreamId;
 
         /// <summary>The stream modes gather chunks; the others take their one request as it comes.</summary>
-        private static readonly HashSet<int> StreamModes = new HashSet<int> { 31, 33, 53, 54, 55, 59, 63, 64, 68, 79 };
+        private static readonly HashSet<int> StreamModes = new HashSet<int> { 31, 33, 41, 52, 53, 54, 55, 59, 63, 64, 68, 79 };
 
         public CertStores Stores { get; } = new CertStores();
 
@@ -44,10 +44,11 @@ namespace CarmaService
                 var json = JsonConvert.DeserializeObject<JObject>(text, JsonSettings);
                 var data = zero < 0 ? Array.Empty<byte>() : body.AsSpan(zero + 1).ToArray();
                 var request = new ModeRequest { Mode = (int)json["mode"], Json = json, Data = data };
-                if (StreamModes.Contains(request.Mode) && json["streamId"] is JValue { Type: not JTokenType.Null } streamId)
+                if (StreamModes.Contains(request.Mode))
                 {
-                    long id = (long)streamId;
-                    if (json["streamFinalChunk"]?.Value<bool>() != true)
+                    // A chunk without a streamId starts a new stream.
+                    long id = json["streamId"] is JValue { Type: not JTokenType.Null } streamId ? (long)streamId : 0;
+                    if (json["streamFinalChunk"]?.Value<bool>() == false)
                         return Reply(new JObject { ["streamId"] = Append(id, data) }, null);
                     request.Data = Finish(id, data);
                 }

@@ -94,6 +94,8 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.Equal(expected, client.GetRecipientsList(envelope).Order());
             Assert.Equal(expected, (await client.GetRecipientsListAsync(new MemoryStream(envelope))).Order());
             Assert.Equal(expected, (await client.GetPersonasListAsync(new MemoryStream(envelope), CancellationToken.None)).Order());
+            var large = Seal(new byte[5 * 1024 * 1024], service.Signer, service.Second);
+            Assert.Equal(expected, (await client.GetPersonasListAsync(new MemoryStream(large), CancellationToken.None)).Order());
 
             var info = client.GetEncCmsInfo(envelope);
             Assert.Equal("1.2.840.113549.1.7.1", info.ContentType);

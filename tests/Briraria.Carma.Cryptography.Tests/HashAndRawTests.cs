@@ -65,6 +65,9 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.False((await client.VerifyRawAsync(new MemoryStream(tampered), signature, service.SignerId)).IsSignValid);
             Assert.True((await client.RequestJsonBinStreamOutputVerifyDataAsync(service.SignerId, signature, Sha256Oid, new MemoryStream(Data), CancellationToken.None)).IsSignValid);
             Assert.False((await client.RequestJsonBinStreamOutputVerifyDataAsync(service.SignerId, signature, null, new MemoryStream(tampered), CancellationToken.None)).IsSignValid);
+            var large = new byte[5 * 1024 * 1024];
+            var largeSignature = key.SignData(large, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            Assert.True((await client.RequestJsonBinStreamOutputVerifyDataAsync(service.SignerId, largeSignature, Sha256Oid, new MemoryStream(large), CancellationToken.None)).IsSignValid);
         }
 
         [Fact]

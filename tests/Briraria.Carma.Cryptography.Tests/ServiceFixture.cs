@@ -12,7 +12,7 @@ namespace Briraria.Carma.Cryptography.Tests
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
-        public const string PipeName = "carmatests";
+        public const string PipeName = "CarmaTests";
         public const string Password = "test-password";
 
         public ServiceFixture()
