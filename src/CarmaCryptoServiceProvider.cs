@@ -160,8 +160,8 @@ namespace Briraria.Carma.Cryptography
         {
             // A fresh CarmaHashAlgorithm is built on every call, so consecutive calls share no
             // hashing state. It is built on this provider's context. The argument checks happen in
-            // that constructor: an empty string, or
-            // a non-string identifier for a type other than Certificate, throws ArgumentException.
+            // that constructor: an empty string, or a non-string identifier for a type other than
+            // Certificate, throws ArgumentException.
             var hashAlg = new CarmaHashAlgorithm(algorithmIdentifierType, algorithmIdentifier, context);
             // ComputeHash runs HashCore over the whole array and then HashFinal, which closes the
             // stream request and returns the digest; an empty array skips the data request, and
