@@ -215,7 +215,7 @@ namespace Briraria.Carma.Cryptography
             SignTimeUTC = signInfo.SignTimeUTC;
             SignatureAlgorithm = signInfo.SignAlg.Value;
             HashAlgorithm = signInfo.HashAlg.Value;
-            // Co-signers are built with the default context, not with this instance's context.
+            // Co-signers are built with this instance's context.
             ParseCoSignatures(signInfo.CoSigners);
             // ToList copies the extensions into a new list; a null Extensions array on the
             // SignInfo throws here.
@@ -235,7 +235,7 @@ namespace Briraria.Carma.Cryptography
             {
                 for (int i = 0; i < coSigns.Length; i++)
                 {
-                    var signature = new CarmaCMSSignature(coSigns[i]);
+                    var signature = new CarmaCMSSignature(coSigns[i], context);
                     if(string.IsNullOrEmpty(signature.Id))
                     {
                         // Co-signers without an ID are numbered from the end: with three entries,

@@ -170,7 +170,7 @@ namespace Briraria.Carma.Cryptography
                 var oldsig = this.Signatures.Find(p => p.Id == id);
                 if(oldsig == null)
                 {
-                    var signature = new CarmaCMSSignature(info[i]);
+                    var signature = new CarmaCMSSignature(info[i], context);
                     if (string.IsNullOrEmpty(signature.Id))
                     {
                         signature.Id = id;

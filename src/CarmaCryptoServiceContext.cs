@@ -9,6 +9,7 @@
 using System;
 using Briraria.Carma.Cryptography.Client;
 using System.IO;
+using System.Globalization;
 
 namespace Briraria.Carma.Cryptography
 {
@@ -152,10 +153,10 @@ namespace Briraria.Carma.Cryptography
         /// </summary>
         public virtual void Init()
         {
+            clientId = Guid.NewGuid().ToString();
             var initStr = this.GetInitString();
             // Each Init call replaces any earlier client with a new one.
             CarmaClient = new CarmaClient(ServerAddress, initStr);
-            clientId = Guid.NewGuid().ToString();
         }
 
         /// <summary>
@@ -164,9 +165,9 @@ namespace Briraria.Carma.Cryptography
         /// <returns>返回 CA 通訊端初始化字串</returns>
         protected virtual string GetInitString()
         {
-            // The log mode is written by enum name and the ratio uses the current culture's number
-            // format; with default settings the prefix ends LOGMODE="NO";GSAR=2;.
-            var url = string.Format("SERVER=\"{0}\";LOGFILE=\"{1}\";LOGMODE=\"{2}\";GSAR={3};", ServerAddress, LogFile, Enum.GetName(typeof(CarmaCryptoServiceLogMode), LogMode), GraphSignExtensionInitialImageRatio);
+            // The log mode is written by enum name and the ratio in the invariant number format;
+            // with default settings the prefix ends LOGMODE="NO";GSAR=2;.
+            var url = string.Format("SERVER=\"{0}\";LOGFILE=\"{1}\";LOGMODE=\"{2}\";GSAR={3};", ServerAddress, LogFile, Enum.GetName(typeof(CarmaCryptoServiceLogMode), LogMode), GraphSignExtensionInitialImageRatio.ToString(CultureInfo.InvariantCulture));
             // A configured image file that does not exist is cleared in the field itself, so later
             // Init calls also drop that path.
             if (!string.IsNullOrEmpty(GraphSignExtensionInitialImageFile) && !File.Exists(GraphSignExtensionInitialImageFile))

@@ -54,7 +54,7 @@ namespace Briraria.Carma.Cryptography
             if (algorithmIdentifierType != CarmaHashAlgNameIdentifierType.Certificate)
             {
                 // Url, Name and OID identifiers must be non-empty strings.
-                if (algorithmIdentifier.GetType() != typeof(String))
+                if (algorithmIdentifier != null && algorithmIdentifier.GetType() != typeof(String))
                     throw new ArgumentException();
 
                 if (String.IsNullOrEmpty((string)algorithmIdentifier))

@@ -127,7 +127,7 @@ namespace Briraria.Carma.Cryptography.Xml
 				remNodeList.Add(node);
 				return;
 			}
-			if (node.NodeType==XmlNodeType.Text)
+			if (node.NodeType!=XmlNodeType.Element)
 			{
 				return;
 			}
@@ -175,7 +175,7 @@ namespace Briraria.Carma.Cryptography.Xml
 							if (!string.IsNullOrEmpty(nsOld))
 							{
 								//Здесь все намеспейсы, так как более глубокие могут их переопределить
-								nsOldNsDictionary.Add(nsOld, ns);
+								nsOldNsDictionary[nsOld] = ns;
 							}
 							nsCounter++;
 							XmlAttribute newAttr = node.OwnerDocument.CreateAttribute($"xmlns:{nsNew}");

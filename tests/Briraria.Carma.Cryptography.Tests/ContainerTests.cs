@@ -80,6 +80,8 @@ namespace Briraria.Carma.Cryptography.Tests
             var signature = container.AddSignature(null, null, new CarmaX509Certificate(service.SignerId, null, context));
             var graph = Assert.IsType<CarmaCMSGraphSignExtension>(signature.Extensions.Single());
             Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(image)), graph.Data);
+            Assert.Same(context, signature.Certificate.CarmaContext);
+            Assert.Same(context, signature.AddCoSignature(null, null, new CarmaX509Certificate(service.SecondId, null, context)).Certificate.CarmaContext);
             File.Delete(image);
         }
 

@@ -38,6 +38,7 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.Equal(Expected, Output(Document()));
             Assert.Equal(Expected, Output(new MemoryStream(Encoding.UTF8.GetBytes(Input))));
             Assert.Equal("<ns1:R xmlns:ns1=\"urn:a\"><ns1:C xmlns:ns2=\"urn:x\" xml:lang=\"ru\" ns2:attr=\"1\"></ns1:C></ns1:R>", Output(new MemoryStream(Encoding.UTF8.GetBytes(Inherited))));
+            Assert.Equal("<ns1:R xmlns:ns1=\"urn:a\"><![CDATA[a<b]]></ns1:R>", Output(new MemoryStream(Encoding.UTF8.GetBytes("<a:R xmlns:a=\"urn:a\"><![CDATA[a<b]]></a:R>"))));
         }
 
         [Fact]
