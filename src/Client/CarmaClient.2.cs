@@ -240,7 +240,7 @@ namespace Briraria.Carma.Cryptography.Client
 			if (!string.IsNullOrEmpty(uri))
 				o.uri = uri;
 
-			RequestJsonStreamOutputStream(o, data, out signStream);
+			signStream = (await RequestJsonStreamOutputStreamAsync(o, data, token)).OutStream;
 
 			return signStream;
 		}

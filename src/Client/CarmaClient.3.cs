@@ -107,6 +107,8 @@ namespace Briraria.Carma.Cryptography.Client
                 }
             }
 
+            byte[] signatureData = string.IsNullOrEmpty(signatureFilename) ? null : File.ReadAllBytes(signatureFilename);
+
             Stream dataStream = null;
 
             if (string.IsNullOrEmpty(dataFilename))
@@ -115,10 +117,8 @@ namespace Briraria.Carma.Cryptography.Client
             }
             else
             {
-                dataStream = new FileStream(dataFilename, FileMode.Open);
+                dataStream = new FileStream(dataFilename, FileMode.Open, FileAccess.Read);
             }
-
-            byte[] signatureData = string.IsNullOrEmpty(signatureFilename) ? null : File.ReadAllBytes(signatureFilename);
 
             using (dataStream)
             {

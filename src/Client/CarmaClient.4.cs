@@ -57,11 +57,14 @@ namespace Briraria.Carma.Cryptography.Client
         }
         public byte[] Encrypt(string dataFilename, string senderCertId, string[] recipientsCertIds)
         {
-            return DataStreamHelper.ReadAllBytes(this.EncryptStream(new FileStream(dataFilename, FileMode.Open), senderCertId, recipientsCertIds));
+            using (FileStream stream = new FileStream(dataFilename, FileMode.Open, FileAccess.Read))
+                return DataStreamHelper.ReadAllBytes(this.EncryptStream(stream, senderCertId, recipientsCertIds));
         }
         public Stream EncryptStream(string dataFilename, string senderCertId, string[] recipientsCertIds)
         {
-            return this.EncryptStream(new FileStream(dataFilename, FileMode.Open), senderCertId, recipientsCertIds);
+            // The whole file is sent and the reply read into memory before the file is closed.
+            using (FileStream stream = new FileStream(dataFilename, FileMode.Open, FileAccess.Read))
+                return this.EncryptStream(stream, senderCertId, recipientsCertIds);
         }
         public Stream EncryptStream(Stream data, string senderCertId, string[] recipientsCertIds)
         {
@@ -106,7 +109,7 @@ namespace Briraria.Carma.Cryptography.Client
         {
             // The using block closes the file only after Decrypt has copied the whole result into
             // a byte array.
-            using (FileStream stream = new FileStream(fileName, FileMode.Open))
+            using (FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 return this.Decrypt(stream, recipientCertId);
             }

@@ -53,7 +53,7 @@ namespace Briraria.Carma.Cryptography.Client
         public async Task<Stream> CarmaEnvelopeAsync(string recipientCertId, Stream data,
             CancellationToken token = default(CancellationToken))
         {
-            var jreqobj = GetRequestObjStream(caMode.mode_streamdecode);
+            var jreqobj = GetRequestObjStream(caMode.mode_streamencode);
 
             jreqobj.recipientCertId = recipientCertId;
 
@@ -71,6 +71,7 @@ namespace Briraria.Carma.Cryptography.Client
         {
             var jreqobj = GetRequestObjStream(caMode.mode_streamencode);
 
+            jreqobj.senderCertId = senderCertId;
             jreqobj.recipientCertIdArrays = recipientsCertIds;
 
             return (await RequestJsonStreamOutputStreamAsync(jreqobj, data, token).ConfigureAwait(false)).OutStream;

@@ -103,7 +103,8 @@ namespace Briraria.Carma.Cryptography.Client
             request.storeAddress = "CurrentUser|";
             if(CurrentCertStore != null)
                 request.storeAddress = CurrentCertStore.Location + "|" + CurrentCertStore.Name + "|5000";
-            request.storeAddress = "CurrentUser|";
+            else
+                request.storeAddress = "CurrentUser|";
             request.data = Helpers.BrirariaBase64Utils.ToBase64(streamData);
             request.checkValidity = false;
             var response = await RequestJsonAsync(request, token);

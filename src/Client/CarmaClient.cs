@@ -186,7 +186,7 @@ namespace Briraria.Carma.Cryptography.Client {
                 if (checkVersion) {
                     try {
                         CheckVersion();
-                    } catch (Exception) { }
+                    } catch (Exception ex) { error = ex.ToString(); return false; }
                 }
                 return true;
             } catch (Exception ex) {

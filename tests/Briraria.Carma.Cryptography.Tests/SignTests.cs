@@ -44,6 +44,7 @@ namespace Briraria.Carma.Cryptography.Tests
             Checked(client.Sign(new MemoryStream(Data), service.SignerId), Data);
             Checked(await ReadAll(await client.SignAsync(new MemoryStream(Data), service.SignerId)), Data);
             Checked(await ReadAll(await client.Sign2StreamAsync(new MemoryStream(Data), null, service.SignerId, CertInclude.FullChain, true)));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.Sign2StreamAsync(new MemoryStream(Data), null, service.SignerId, CertInclude.FullChain, true, token: new CancellationToken(true)));
             Checked(await ReadAll(client.Sign2Stream(new MemoryStream(Data), null, service.SignerId, CertInclude.FullChain, true)));
             var file = Path.GetTempFileName();
             File.WriteAllBytes(file, Data);
