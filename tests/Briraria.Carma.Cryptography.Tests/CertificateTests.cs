@@ -141,6 +141,13 @@ namespace Briraria.Carma.Cryptography.Tests
             Assert.Equal("RSA", publicKey.GetProperty("Oid").GetString());
             Assert.False(string.IsNullOrEmpty(publicKey.GetProperty("EncodedKeyValue").GetString()));
             Assert.Equal(service.SignerId, document.RootElement.GetProperty("CertId").GetString());
+
+            info.PublicKey = new PublicKey(new System.Security.Cryptography.Oid("1.3.101.112"), new System.Security.Cryptography.AsnEncodedData(new byte[0]), new System.Security.Cryptography.AsnEncodedData(new byte[32]));
+            using var unknownKey = System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize(info));
+            Assert.False(unknownKey.RootElement.GetProperty("PublicKey").TryGetProperty("Key", out _));
+            var options = new System.Text.Json.JsonSerializerOptions();
+            options.Converters.Add(new Client.Converters.PublicKeyConverter());
+            Assert.ThrowsAny<NotSupportedException>(() => System.Text.Json.JsonSerializer.Deserialize<PublicKey>("{}", options));
         }
     }
 }

@@ -11,6 +11,7 @@ using System.Text;
 using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 
 namespace Briraria.Carma.Cryptography.Client.CarmaRequest
 {
@@ -77,7 +78,7 @@ namespace Briraria.Carma.Cryptography.Client.CarmaRequest
         {
             var protocol = "pipe://";
 
-            var urlParts = url.ToLowerInvariant().TrimStart(protocol.ToCharArray()).Split('/');
+            var urlParts = Regex.Replace(url.ToLowerInvariant(), "^" + protocol, "").Split('/');
             serverName = urlParts[0];
 
             if (urlParts.Length > 1)

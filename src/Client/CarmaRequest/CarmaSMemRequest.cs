@@ -11,6 +11,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 
 namespace Briraria.Carma.Cryptography.Client.CarmaRequest
 {
@@ -55,7 +56,7 @@ namespace Briraria.Carma.Cryptography.Client.CarmaRequest
         {
             var protocol = "smem://";
 
-            var urlParts = url.ToLowerInvariant().TrimStart(protocol.ToCharArray()).Split('/');
+            var urlParts = Regex.Replace(url.ToLowerInvariant(), "^" + protocol, "").Split('/');
             serverName = urlParts[0];
 
             if (urlParts.Length > 1)

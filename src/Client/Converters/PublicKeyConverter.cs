@@ -8,7 +8,7 @@ namespace Briraria.Carma.Cryptography.Client.Converters
     {
         public override System.Security.Cryptography.X509Certificates.PublicKey Read(ref Utf8JsonReader reader, System.Type typeToConvert, JsonSerializerOptions options)
         {
-            return JsonSerializer.Deserialize<System.Security.Cryptography.X509Certificates.PublicKey>(ref reader, options);
+            return JsonSerializer.Deserialize<System.Security.Cryptography.X509Certificates.PublicKey>(ref reader);
         }
 
         public override void Write(Utf8JsonWriter writer, System.Security.Cryptography.X509Certificates.PublicKey value, JsonSerializerOptions options)
@@ -24,8 +24,9 @@ namespace Briraria.Carma.Cryptography.Client.Converters
 
             try
             {
+                var key = value.Key;
                 writer.WritePropertyName("Key");
-                JsonSerializer.Serialize(writer, value.Key, options);
+                JsonSerializer.Serialize(writer, key, options);
             }
             catch (System.NotSupportedException)
             {

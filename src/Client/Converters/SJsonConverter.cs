@@ -17,7 +17,7 @@ namespace Briraria.Carma.Cryptography.Client.Converters
                 int id = 0;
                 foreach (JToken item in (JArray)jObj)
                 {
-                    if (item is JObject)
+                    if (item is JObject || item is JArray)
                     {
                         result.Add(Convert.ToString(id), _ToDictionaryRecursive(item));
                     }

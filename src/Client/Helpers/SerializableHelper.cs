@@ -60,14 +60,14 @@ namespace Briraria.Carma.Cryptography.Client.Helpers
                         }
                         else if (property.PropertyType == typeof(DateTime?))
                         {
-                            if (property.Name.Contains("UTC"))
+                            if (property.Name.ToUpperInvariant().Contains("UTC"))
                                 property.SetValue(obj, ParseToDateNullableTime(value, DateTimeStyles.AssumeUniversal));
                             else
                                 property.SetValue(obj, ParseToDateNullableTime(value, DateTimeStyles.AssumeLocal));
                         }
                         else if (property.PropertyType == typeof(DateTime)) 
                         {
-                            if (property.Name.Contains("UTC"))
+                            if (property.Name.ToUpperInvariant().Contains("UTC"))
                                 property.SetValue(obj, ParseToDateTime(value, DateTimeStyles.AssumeUniversal));
                             else
                                 property.SetValue(obj, ParseToDateTime(value, DateTimeStyles.AssumeLocal));
@@ -142,7 +142,7 @@ namespace Briraria.Carma.Cryptography.Client.Helpers
             Dictionary<string, string> res = new Dictionary<string, string>();
             if (value is string str)
                 res = str.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)
-                .ToDictionary(k => k.Split(new char[] { '=' })[0], k => k.Split(new char[] { '=' })[1]);
+                .ToDictionary(k => k.Split(new char[] { '=' }, 2)[0], k => k.Split(new char[] { '=' }, 2)[1]);
             else if (value is Dictionary<string, string> dict)
                 res = dict;
             else if (value is Dictionary<string, object> dictObj)
