@@ -183,11 +183,8 @@ namespace Briraria.Carma.Cryptography.Client {
             error = string.Empty;
             try {
                 RequestJson(request);
-                if (checkVersion) {
-                    try {
-                        CheckVersion();
-                    } catch (Exception ex) { error = ex.ToString(); return false; }
-                }
+                if (checkVersion)
+                    CheckVersion();
                 return true;
             } catch (Exception ex) {
                 error = ex.ToString();
