@@ -98,7 +98,7 @@ namespace Briraria.Carma.Cryptography
         /// </summary>
         public CarmaCryptoServiceContext() :
             this(
-                "http://127.0.0.1:8080",
+                CarmaClientBase.DefaultUrl,
                 string.Empty,
                 CarmaCryptoServiceLogMode.NO,
                 string.Empty)

@@ -54,7 +54,7 @@ namespace Briraria.Carma.Cryptography.Client
                 dynamic responsebodyobj = JsonConvert.DeserializeObject<dynamic>(responsebodystring);
                 if (responsebodyobj["errorCode"] != 0)
                 {
-                    if (responsebodyobj["errorCode"] == 16104)
+                    if (responsebodyobj["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                     {
                         throw new NeedCertException(responsebodyobj["needCertId"].ToString());
                     }

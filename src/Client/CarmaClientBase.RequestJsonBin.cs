@@ -37,7 +37,7 @@ namespace Briraria.Carma.Cryptography.Client
 				dynamic respObj = JsonConvert.DeserializeObject<dynamic>(respBody);
 				if (respObj["errorCode"] != 0)
 				{
-					if (respObj["errorCode"] == 16104)
+					if (respObj["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
 					{
 						throw new NeedCertException(respObj["needCertId"].ToString());
 					}

@@ -36,7 +36,7 @@ namespace Briraria.Carma.Cryptography.Client
                 var res = JsonConvert.DeserializeObject<dynamic>(resultString);
                 if (res["errorCode"] != 0)
                 {
-                    if (res["errorCode"] == 16104)
+                    if (res["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                         throw new NeedCertException(res["needCertId"].ToString());
                     throw new CarmaServiceException(res["errorMessage"].ToString());
                 }

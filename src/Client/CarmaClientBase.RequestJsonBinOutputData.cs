@@ -57,7 +57,7 @@ namespace Briraria.Carma.Cryptography.Client
 
 				if (result["errorCode"] != 0)
 				{
-					if(result["errorCode"] == 16104)
+					if(result["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
 						throw new NeedCertException(result["needCertId"].ToString());
 
 					throw new CarmaServiceException(result["errorMessage"].ToString());

@@ -50,7 +50,7 @@ namespace Briraria.Carma.Cryptography.Client
                 dynamic res = JsonConvert.DeserializeObject(Encoding.UTF8.GetString(response.Take(output_start_index).ToArray()));
                 if (res["errorCode"] != 0)
                 {
-                    if (res["errorCode"] == 16104)
+                    if (res["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                         throw new NeedCertException(res["needCertId"].ToString());
                     throw new CarmaServiceException(res["errorMessage"].ToString());
                 }

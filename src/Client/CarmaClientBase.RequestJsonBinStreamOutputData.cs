@@ -55,7 +55,7 @@ namespace Briraria.Carma.Cryptography.Client
                 if (res["errorCode"] != 0) //Parse JSON and detect success
                 {
                     //Exception if not successful
-                    if (res["errorCode"] == 16104)
+                    if (res["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                     {
                         throw new NeedCertException(res["needCertId"].ToString());
                     }

@@ -58,7 +58,7 @@ namespace Briraria.Carma.Cryptography.Client
 
                 if (carmaResp["errorCode"] != 0)
                 {
-                    if (carmaResp["errorCode"] == 16104)    //  CARMA_BE_TYPE_NEED_CERT_ERROR
+                    if (carmaResp["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)    //  CARMA_BE_TYPE_NEED_CERT_ERROR
                     {
                         throw new NeedCertException(carmaResp["needCertId"].ToString());
                     }

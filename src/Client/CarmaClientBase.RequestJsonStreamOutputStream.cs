@@ -90,7 +90,7 @@ namespace Briraria.Carma.Cryptography.Client
 
                                 if ((response["errorCode"] != 0) && !((obj.mode == caMode.mode_streamverify) && ((string)response["errorMessage"]).StartsWith("DONE")))
                                 {
-                                    if (response["errorCode"] == 16104)
+                                    if (response["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                                     {
                                         throw new NeedCertException((string)response["needCertId"].ToString());
                                     }

@@ -85,7 +85,7 @@ namespace Briraria.Carma.Cryptography.Client
                             if (resp["errorCode"] != 0 &&
                                 !(obj.mode == caMode.mode_streamverify && ((string)resp["errorMessage"]).StartsWith("DONE")))
                             {
-                                if (resp["errorCode"] == 16104)
+                                if (resp["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                                 {
                                     throw new NeedCertException((string)resp["needCertId"].ToString());
                                 }

@@ -19,7 +19,7 @@ namespace Briraria.Carma.Cryptography.Client
             ContractResolver = new NullToEmptyStringResolver()
         };
         protected string _accessToken = string.Empty;
-        protected string _url = "http://127.0.0.1:8080";
+        protected string _url = DefaultUrl;
 
         private static readonly int _streamBufferSize = 4 * 1024 * 1024;
     }

@@ -84,7 +84,7 @@ namespace Briraria.Carma.Cryptography.Client
 
                 if (resultObj["errorCode"] != 0)
                 {
-                    if (resultObj["errorCode"] == 16104)
+                    if (resultObj["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                         throw new NeedCertException(resultObj["needCertId"].ToString());
 
                     throw new CarmaServiceException(resultObj["errorMessage"].ToString());

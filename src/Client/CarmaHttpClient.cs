@@ -6,6 +6,6 @@ namespace Briraria.Carma.Cryptography.Client
 
 		public CarmaHttpClient(string url) : base(url) { }
 
-		public CarmaHttpClient() : base("http://127.0.0.1:8080") { }
+		public CarmaHttpClient() : base(DefaultUrl) { }
 	}
 }

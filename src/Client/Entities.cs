@@ -31,7 +31,7 @@ namespace Briraria.Carma.Cryptography.Client
     public class VerifyResult
     {
         private const int NO_ERROR = 0;
-        private const int NOVERIFY = 16199;
+        private const int NOVERIFY = CarmaServiceException.CARMA_E_NOVERIFY;
 
         public bool IsSignValid => SignatureVerifyResult == NO_ERROR;
         public bool IsCertValid => CertificateVerifyResult == NO_ERROR;

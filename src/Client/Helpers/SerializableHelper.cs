@@ -229,7 +229,7 @@ namespace Briraria.Carma.Cryptography.Client.Helpers
 
             if (value is string s)
             {
-                if (ulong.TryParse(s, out var parsed) && parsed == 16199)
+                if (ulong.TryParse(s, out var parsed) && parsed == CarmaServiceException.CARMA_E_NOVERIFY)
                     return result;
                 if (Enum.TryParse<X509ChainStatusFlags>(s, out var enumFlag))
                     return enumFlag;
@@ -237,7 +237,7 @@ namespace Briraria.Carma.Cryptography.Client.Helpers
             else if (value is int || value is long || value is ulong)
             {
                 ulong flags = Convert.ToUInt64(value);
-                if (flags == 16199)
+                if (flags == CarmaServiceException.CARMA_E_NOVERIFY)
                     return result;
 
                 return (X509ChainStatusFlags)Enum.ToObject(typeof(X509ChainStatusFlags), flags);
