@@ -31,7 +31,7 @@ namespace Briraria.Carma.Cryptography.Client
 			else
 			{
 				parser.Protocol = url.Substring(0, url.IndexOf(ProtocolSeparator, System.StringComparison.Ordinal));
-				var parts = url.Substring(url.IndexOf(ProtocolSeparator, System.StringComparison.Ordinal) + 3).Split('/');
+				var parts = url.Substring(url.IndexOf(ProtocolSeparator, System.StringComparison.Ordinal) + ProtocolSeparator.Length).Split('/');
 				parser.Host = parts[0];
 				if (parts.Length > 1)
 				{

@@ -76,7 +76,7 @@ namespace Briraria.Carma.Cryptography.Client
         public string OIDIssuer { get; set; }
 
         /// <summary>
-        /// Имя сертификата в формате X500
+        /// Имя издателя в формате X500
         /// </summary>
         public string X500NameIssuer { get; set; }
 
@@ -111,7 +111,7 @@ namespace Briraria.Carma.Cryptography.Client
         public byte[] RawData { get; set; }
 
         /// <summary>
-        /// Атрибуты слабых алгоритмов
+        /// Атрибуты атрибутного сертификата
         /// </summary>
         public AttributeInfo[] Attributes { get; set; } = new AttributeInfo[0];
 

@@ -4,7 +4,7 @@ namespace Briraria.Carma.Cryptography.Client
     using System.Collections.Generic;
 
     /// <summary>
-    /// Атрибут слабого алгоритма
+    /// Атрибут атрибутного сертификата
     /// </summary>
     public class AttributeInfo
     {

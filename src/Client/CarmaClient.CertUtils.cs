@@ -25,14 +25,14 @@ namespace Briraria.Carma.Cryptography.Client
         /// <param name="checkValidity">If True, server checks the validity of the attribute certificate</param>
         public AttrCertInfo GetCertAttrInfo(string certId, bool checkValidity = true)
         {
-            var senderObj = GetRequestObj(caMode.mode_getAttrCertInfo, false);
-            senderObj.senderCertId = certId;
-            senderObj.needExtraction = checkValidity;
+            var requestObj = GetRequestObj(caMode.mode_getAttrCertInfo, false);
+            requestObj.senderCertId = certId;
+            requestObj.needExtraction = checkValidity;
 
-            var obj = RequestJson(senderObj);
+            var responseObj = RequestJson(requestObj);
 
-            JObject _obj = (JObject)obj["attrCertInfo"];
-            var dict = SJsonConverter.ToDictionaryRecursive(_obj);
+            JObject attrCertInfoJson = (JObject)responseObj["attrCertInfo"];
+            var dict = SJsonConverter.ToDictionaryRecursive(attrCertInfoJson);
             var res = AttrCertInfo.ParseDictionary(dict);
 
             return res;
@@ -50,10 +50,10 @@ namespace Briraria.Carma.Cryptography.Client
 
         private CertInfo[] CallParseCertSelectedMode(byte[] cert, caMode mode)
         {
-            var senderObj = GetRequestObj(mode);
-            var obj = RequestJsonBin(senderObj, cert);
+            var requestObj = GetRequestObj(mode);
+            var responseObj = RequestJsonBin(requestObj, cert);
 
-            var arr = (object[])ResultArrayToObjectArray(obj["certInfos"]);
+            var arr = (object[])ResultArrayToObjectArray(responseObj["certInfos"]);
 
             return arr
                 .Select(p =>
@@ -63,12 +63,12 @@ namespace Briraria.Carma.Cryptography.Client
 
         public async Task<CertInfo[]> CallParseCertSelectedModeAsync(byte[] cert, caMode mode, CancellationToken token = default)
         {
-            var senderObj = GetRequestObj(mode);
+            var requestObj = GetRequestObj(mode);
             return await Task.Run(() =>
             {
-                var obj = RequestJsonBin(senderObj, cert);
+                var responseObj = RequestJsonBin(requestObj, cert);
 
-                var arr = (object[])ResultArrayToObjectArray(obj["certInfos"]);
+                var arr = (object[])ResultArrayToObjectArray(responseObj["certInfos"]);
 
                 return arr
                     .Select(p =>
@@ -84,9 +84,9 @@ namespace Briraria.Carma.Cryptography.Client
         /// <returns>CRL information</returns>
         public CrlInfo ParseCrl(byte[] crl)
         {
-            var senderObj = GetRequestObj(caMode.mode_parsecrl);
-            var obj = RequestJsonBin(senderObj, crl);
-            var dict = SJsonConverter.ToDictionaryRecursive((JObject)obj["crlInfo"]);
+            var requestObj = GetRequestObj(caMode.mode_parsecrl);
+            var responseObj = RequestJsonBin(requestObj, crl);
+            var dict = SJsonConverter.ToDictionaryRecursive((JObject)responseObj["crlInfo"]);
             var res = CrlInfo.ParseDictionary(dict);
 
             return res;
@@ -99,13 +99,13 @@ namespace Briraria.Carma.Cryptography.Client
         /// <returns>Binary data of certificate <paramref name="certId"/></returns>
         public byte[] GetCert(string certId)
         {
-            var senderObj = GetRequestObj(caMode.mode_getcert);
-            senderObj.senderCertId = certId;
+            var requestObj = GetRequestObj(caMode.mode_getcert);
+            requestObj.senderCertId = certId;
 
-            var obj = RequestJson(senderObj);
+            var responseObj = RequestJson(requestObj);
 
             // file contains base64
-            var fileDataBase64 = (string)obj["fileData"];
+            var fileDataBase64 = (string)responseObj["fileData"];
             var data = Convert.FromBase64String(fileDataBase64);
 
             return data;
@@ -117,8 +117,8 @@ namespace Briraria.Carma.Cryptography.Client
         /// <param name="zip">ZIP archive with DER encoded certificate</param>
         public void Import(byte[] zip)
         {
-            var senderObj = GetRequestObj(caMode.mode_import);
-            RequestJsonBin(senderObj, zip);
+            var requestObj = GetRequestObj(caMode.mode_import);
+            RequestJsonBin(requestObj, zip);
         }
 
         /// <summary>
@@ -127,9 +127,9 @@ namespace Briraria.Carma.Cryptography.Client
         /// <param name="certId">Identificator of certificate GUID</param>
         public void ShowCert2(string certId)
         {
-            var senderObj = GetRequestObj(caMode.mode_showcert);
-            senderObj.senderCertId = certId;
-            RequestJson(senderObj);
+            var requestObj = GetRequestObj(caMode.mode_showcert);
+            requestObj.senderCertId = certId;
+            RequestJson(requestObj);
         }
 
         /// <summary>
@@ -186,12 +186,12 @@ namespace Briraria.Carma.Cryptography.Client
         /// <param name="signature">Signature. If <see langword="null"/> - internal signature, <see cref="ShowSign(string, string)"/></param>
         public void ShowSign(Stream data, byte[] signature = null)
         {
-            var senderObj = GetRequestObjStream(caMode.mode_streamshowsign);
+            var requestObj = GetRequestObjStream(caMode.mode_streamshowsign);
             if (signature != null)
-                senderObj.sendSignData = Convert.ToBase64String(signature);
-            senderObj.isAttached = signature is null || signature.Length == 0;
+                requestObj.sendSignData = Convert.ToBase64String(signature);
+            requestObj.isAttached = signature is null || signature.Length == 0;
 
-            RequestJsonBinStreamOutputData(senderObj, data);
+            RequestJsonBinStreamOutputData(requestObj, data);
         }
     }
 }

@@ -6,11 +6,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Briraria.Carma.Cryptography.Client.Converters;
 
-#if CARMA_CRYPTO_ENABLED
-#endif
-#if CARMA_COMPRESSION_ENABLED
-#endif
-
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using static Briraria.Carma.Cryptography.Client.CarmaClientBase;

@@ -51,13 +51,10 @@ namespace Briraria.Carma.Cryptography.Client
             var client = new HttpClient();
             client.DefaultRequestHeaders.Add("Accept", "application/json");
 
-            var var = this.GetRequestObj(caMode.mode_recive_file);
-            string resString = JsonConvert.SerializeObject(var);
+            var request = this.GetRequestObj(caMode.mode_recive_file);
+            string requestString = JsonConvert.SerializeObject(request);
             client.DefaultRequestHeaders.Add(JsonTokens.request.ToString(),
-                resString);
-
-            var VarBytes = Encoding.UTF8.GetBytes(resString);
-            var VarString = Convert.ToBase64String(VarBytes);
+                requestString);
 
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(Helpers.DataStreamHelper.ReadAllBytes(data)),

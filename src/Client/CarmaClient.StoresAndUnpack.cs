@@ -66,14 +66,12 @@ namespace Briraria.Carma.Cryptography.Client
             return returnValue.ToArray();
         }
         
-        #region zip-not-working-ver
         /// <summary>
         /// Конвертирует файл в base64 и отпарвляет его на сервер, в ответ получает input, output в base64. переконвертирует.
         /// </summary>
         public async Task<string[]> ProcessRequestAsync(Stream streamData, CancellationToken token = default(CancellationToken))
         {
             dynamic request = GetRequestObj(caMode.mode_unpack);
-            request.storeAddress = "CurrentUser|";
             if(CurrentCertStore != null)
                 request.storeAddress = CurrentCertStore.Location + "|" + CurrentCertStore.Name + "|5000";
             else
@@ -82,25 +80,16 @@ namespace Briraria.Carma.Cryptography.Client
             request.data = Helpers.BrirariaBase64Utils.ToBase64(streamData);
             request.checkValidity = false;
             var response = await RequestJsonAsync(request,token);
-            string[] ret = ResultArrayToStringArray(response.Res,
+            return ResultArrayToStringArray(response.Res,
                 "in", "out", "certBlobBase64", "info");
-            string[] massiv = new string[4];
-            massiv[0] = ret[0];
-            massiv[1] = ret[1];
-            massiv[2] = ret[2];
-            massiv[3] = ret[3];
-            return massiv;
         }
-        #endregion
 
-        #region not-working-ver
         /// <summary>
         /// Обрабатывает данные ФСС через zip-кодает, декодает
         /// </summary>
         public async Task<string[]> ProcessDataFssAsync(Stream streamData, CancellationToken token = default(CancellationToken))
         {
             dynamic request = GetRequestObj(caMode.mode_unpack);
-            request.storeAddress = "CurrentUser|";
             if(CurrentCertStore != null)
                 request.storeAddress = CurrentCertStore.Location + "|" + CurrentCertStore.Name + "|5000";
             else
@@ -108,15 +97,8 @@ namespace Briraria.Carma.Cryptography.Client
             request.data = Helpers.BrirariaBase64Utils.ToBase64(streamData);
             request.checkValidity = false;
             var response = await RequestJsonAsync(request, token);
-            string[] ret = ResultArrayToStringArray(response.Res,
+            return ResultArrayToStringArray(response.Res,
                 "in", "out", "certBlobBase64", "info");
-            string[] massiv = new string[4];
-            massiv[0] = ret[0];
-            massiv[1] = ret[1];
-            massiv[2] = ret[2];
-            massiv[3] = ret[3];
-            return massiv;
         }
-        #endregion
     }
 }

@@ -28,8 +28,7 @@ namespace Briraria.Carma.Cryptography.Client
             // value.
             if (!string.IsNullOrEmpty(hashAlg)) req.hashAlg = hashAlg;
 
-            var t = RequestJsonBinStreamOutputDataAsync(req, data, token);
-            var resObj = await t;
+            var resObj = await RequestJsonBinStreamOutputDataAsync(req, data, token);
 
             JObject res = resObj.Res["verifyResult"];
 

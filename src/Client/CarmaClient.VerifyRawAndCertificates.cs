@@ -116,9 +116,9 @@ namespace Briraria.Carma.Cryptography.Client
             //вызов вспомогательной функции
             var requestObj = GetRequestObj(caMode.mode_getreciplist);
 
-            var responiseObj = RequestJsonBin(requestObj, encodedData);
+            var responseObj = RequestJsonBin(requestObj, encodedData);
 
-            return ResultArrayToStringArray(responiseObj["certificates"]);
+            return ResultArrayToStringArray(responseObj["certificates"]);
         }
         
         /// <summary>
@@ -131,12 +131,12 @@ namespace Briraria.Carma.Cryptography.Client
             //вызов вспомогательной функции
             var requestObj = GetRequestObj(caMode.mode_getreciplist);
 
-            var responiseObj = await RequestJsonBinAsync(requestObj, Helpers.DataStreamHelper.ReadAllBytes(streamData), token);
+            var responseObj = await RequestJsonBinAsync(requestObj, Helpers.DataStreamHelper.ReadAllBytes(streamData), token);
 
             //когда поток не нужен закрываем его
             streamData.Close();
 
-            return ResultArrayToStringArray(responiseObj.Res["certificates"]);
+            return ResultArrayToStringArray(responseObj.Res["certificates"]);
         }
 
         /// <summary>

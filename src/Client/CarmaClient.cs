@@ -69,10 +69,10 @@ namespace Briraria.Carma.Cryptography.Client {
         public void GetLocalhostUrl() {
             string protocol = string.Empty, host = string.Empty, port = string.Empty, path = string.Empty;
             string portStr = "";
-            if (_url.Contains("://"))   // значит, присутствует протокол
+            if (_url.Contains(AddressParser.ProtocolSeparator))   // значит, присутствует протокол
             {
                 protocol = _url.Split(new char[] { ':' })[0];
-                host = _url.Substring(protocol.Length + 3);
+                host = _url.Substring(protocol.Length + AddressParser.ProtocolSeparator.Length);
                 if (host.Contains("/")) // значит, присутствует path
                 {
                     port = host.Split(new char[] { '/' })[0];

@@ -16,7 +16,6 @@ namespace Briraria.Carma.Cryptography.Client
 
         internal dynamic RequestJsonBinStreamOutputData(dynamic obj, Stream stream, ref byte[] outData, bool finalAfterStreamEnd = true)
         {
-            Stream dSteam = stream;
             dynamic res = null; //Request JSON
             byte[] cBuff = new byte[_streamBufferSize];
             int cBuffSize = 0;
@@ -24,32 +23,32 @@ namespace Briraria.Carma.Cryptography.Client
             int cSizeRead = 0;
             //Receive main data and stream output
             obj.streamFinalChunk = false;
-            cSizeRead = dSteam.Read(cData, 0, _streamBufferSize);
+            cSizeRead = stream.Read(cData, 0, _streamBufferSize);
             do
             {
                 Array.Copy(cData, cBuff, cSizeRead);
                 cBuffSize = cSizeRead;
                 //Read ahead to detect the last chunk
-                cSizeRead = dSteam.Read(cData, 0, _streamBufferSize);
+                cSizeRead = stream.Read(cData, 0, _streamBufferSize);
                 obj.fileDataSize = cBuffSize; // Send data size
                 //File last chunk indicator
                 if (cSizeRead == 0 & finalAfterStreamEnd) obj.streamFinalChunk = true;
-                byte[] requestBytes = RequestDataChunk(obj, cBuff, cBuffSize); //Send chunk
+                byte[] responseBytes = RequestDataChunk(obj, cBuff, cBuffSize); //Send chunk
                 //if last JSON is followed by binary data...
                 int lastJsonIndex = -1;
                 if (obj.streamFinalChunk == true)
                 {
                     //...find terminator in bytes
-                    lastJsonIndex = Array.IndexOf(requestBytes, (byte)0);
+                    lastJsonIndex = Array.IndexOf(responseBytes, (byte)0);
                 }
                 string respString;
                 if (lastJsonIndex > -1)
                 {
-                    respString = Encoding.UTF8.GetString(requestBytes.Take(lastJsonIndex).ToArray());
+                    respString = Encoding.UTF8.GetString(responseBytes.Take(lastJsonIndex).ToArray());
                 }
                 else
                 {
-                    respString = Encoding.UTF8.GetString(requestBytes);
+                    respString = Encoding.UTF8.GetString(responseBytes);
                 }
                 res = Newtonsoft.Json.JsonConvert.DeserializeObject(respString);
                 if (res["errorCode"] != 0) //Parse JSON and detect success
@@ -74,7 +73,7 @@ namespace Briraria.Carma.Cryptography.Client
                     //Copy binary data
                     long dataSize = long.Parse(res["fileDataSize"].ToString()); //Get output data size
                     outData = new byte[dataSize];
-                    Array.Copy(requestBytes, lastJsonIndex + 1, outData, 0, dataSize);
+                    Array.Copy(responseBytes, lastJsonIndex + 1, outData, 0, dataSize);
                 }
             }
             while (cSizeRead > 0);

@@ -11,15 +11,8 @@ using Newtonsoft.Json.Linq;
 namespace Briraria.Carma.Cryptography.Client
 {
     /// <summary>
-    /// The CarmaClient provides interface functions that can be easily utilized by
-    /// a client application that provides a high level of security. Data sent to the
-    /// Back Office Data Center (BODC), is HTTPS encrypted and is signed using a long
-    /// lived signing key. The payload itself is separately encrypted using AES
-    /// encryption with a brief life time key. This provides a dual layer of security
-    /// that is invulnerable to state of the are attacks, such as "Man in the Middle"
-    /// attacks. Note that as new functionality is added, certain functions may be
-    /// deprecated, in order to maintain the latest security practices. This information
-    /// will be clearly stated in this documentation.
+    /// The base of the Carma clients: it sends JSON requests, with their data, to the Carma service
+    /// over the transport its URL names (HTTP, a named pipe or shared memory) and reads the replies.
     /// </summary>
     public abstract partial class CarmaClientBase
     {
@@ -92,11 +85,11 @@ namespace Briraria.Carma.Cryptography.Client
                                 {
                                     if (response["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                                     {
-                                        throw new NeedCertException((string)response["needCertId"].ToString());
+                                        throw new NeedCertException(response["needCertId"].ToString());
                                     }
                                     else
                                     {
-                                        throw new CarmaServiceException((string)response["errorMessage"].ToString());
+                                        throw new CarmaServiceException(response["errorMessage"].ToString());
                                     }
                                 }
 
@@ -107,7 +100,7 @@ namespace Briraria.Carma.Cryptography.Client
                                 }
                                 else if (additionalDataIndex > -1)
                                 {
-                                    long outDataSize = Convert.ToInt64(((JValue)response["fileDataSize"]).ToObject<long>());
+                                    long outDataSize = ((JValue)response["fileDataSize"]).ToObject<long>();
                                     // first additional data is separated by a null terminator
                                     // from the next http response/request
                                     outStream = new ResponseDataStream(responseStream, outDataSize, additionalData);

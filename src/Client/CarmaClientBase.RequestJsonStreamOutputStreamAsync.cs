@@ -87,9 +87,9 @@ namespace Briraria.Carma.Cryptography.Client
                             {
                                 if (resp["errorCode"] == CarmaServiceException.CARMA_E_FINDCERT)
                                 {
-                                    throw new NeedCertException((string)resp["needCertId"].ToString());
+                                    throw new NeedCertException(resp["needCertId"].ToString());
                                 }
-                                throw new CarmaServiceException((string)resp["errorMessage"].ToString());
+                                throw new CarmaServiceException(resp["errorMessage"].ToString());
                             }
 
                             if (!obj.streamFinalChunk)
@@ -100,7 +100,7 @@ namespace Briraria.Carma.Cryptography.Client
 
                             if (dataOffset > -1)
                             {
-                                long postDataSize = Convert.ToInt64(((JValue)resp["fileDataSize"]).ToObject<long>());
+                                long postDataSize = ((JValue)resp["fileDataSize"]).ToObject<long>();
                                 outStream = new ResponseDataStream(responseStream, postDataSize, outDataPreload);
                             }
                         }

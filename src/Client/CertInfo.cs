@@ -169,7 +169,7 @@ namespace Briraria.Carma.Cryptography.Client
                 result.CertId = result.Serial + result.Issuer;
             }
 
-            result.PublicKey = ParsePablicKey(dictionary);
+            result.PublicKey = ParsePublicKey(dictionary);
             result.HashAlgs = ParseHashAlgs(dictionary);
 
             if(dictionary.ContainsKey("X500NameDescription"))
@@ -243,7 +243,7 @@ namespace Briraria.Carma.Cryptography.Client
             return hashAlgOids.ToArray();
         }
 
-        private static PublicKey ParsePablicKey(Dictionary<string, object> dictionary)
+        private static PublicKey ParsePublicKey(Dictionary<string, object> dictionary)
         {
             if(dictionary.ContainsKey("PublicKeyAlg") && dictionary.ContainsKey("PublicKey") && dictionary.ContainsKey("PublicKeyParams"))
             {

@@ -43,8 +43,8 @@ namespace Briraria.Carma.Cryptography.Client
 
         public static ServiceRegInfo Deserialize(byte[] dataBytes)
         {
-            var td = Encoding.UTF8.GetString(dataBytes);
-            var res = JsonConvert.DeserializeObject<ServiceRegInfo>(td);
+            var json = Encoding.UTF8.GetString(dataBytes);
+            var res = JsonConvert.DeserializeObject<ServiceRegInfo>(json);
             return res;
         }
 

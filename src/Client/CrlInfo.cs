@@ -92,8 +92,8 @@ namespace Briraria.Carma.Cryptography.Client
             if(dictionary.ContainsKey("RevokedCerts"))
             {
                 var revokedCertsDict = (Dictionary<string, object>)dictionary["RevokedCerts"];
-                var revokedCertsBytes = revokedCertsDict.Values.ToArray();
-                result.m_RevokedCertsId = revokedCertsBytes.Select(p => (string)p).ToList();
+                var revokedCertIds = revokedCertsDict.Values.ToArray();
+                result.m_RevokedCertsId = revokedCertIds.Select(p => (string)p).ToList();
             }
 
             if (dictionary.TryGetValue("Extensions", out var extensions) && extensions is Dictionary<string, object> extensionsList)

@@ -30,7 +30,7 @@ namespace Briraria.Carma.Cryptography.Client
 
     public class VerifyResult
     {
-        private const int NO_ERROR = 0;
+        private const int NO_ERROR = CarmaServiceException.CARMA_SUCCESS;
         private const int NOVERIFY = CarmaServiceException.CARMA_E_NOVERIFY;
 
         public bool IsSignValid => SignatureVerifyResult == NO_ERROR;

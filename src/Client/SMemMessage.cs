@@ -52,7 +52,7 @@ namespace Briraria.Carma.Cryptography.Client
             mutex.WaitOne();
 
             //0-1 type/status
-            byte[] arr = new byte[4];
+            byte[] sizeBytes = new byte[4];
             type   =  (MsgType)stream.ReadByte();
             status = (MsgStatus)stream.ReadByte();
             //2 side
@@ -60,8 +60,8 @@ namespace Briraria.Carma.Cryptography.Client
             //3 mode
             mode = (MsgTransmission)stream.ReadByte();
             //4-7 data size
-            stream.Read(arr, 0, 4);
-            int count = BitConverter.ToInt32(arr, 0);
+            stream.Read(sizeBytes, 0, 4);
+            int count = BitConverter.ToInt32(sizeBytes, 0);
             data = new byte[count];
             stream.Read(data, 0, count);
 
@@ -98,13 +98,13 @@ namespace Briraria.Carma.Cryptography.Client
             //wait a seponse message
             if (type == MsgType.WaitResult)
             {
-                bool wait = false;
-                while (!wait)
+                bool responded = false;
+                while (!responded)
                 {
                     mutex.WaitOne();
                     respStatus = GetStatus(stream);
                     if (respStatus == MsgStatus.Ok || respStatus == MsgStatus.Response)
-                        wait = true;
+                        responded = true;
                     mutex.ReleaseMutex();
                 }
                 if (respStatus == MsgStatus.Response)

@@ -23,7 +23,7 @@ namespace Briraria.Carma.Cryptography.Client.CarmaRequest
         /// 'Content-Length: 10', the machine-name header and an empty line; the length is counted
         /// in bytes.
         /// </summary>
-        private const string headerFromat = "{0} {1} HTTP/1.0\r\nContent-Length: {2}\r\nX-Client-Computer-Name: {3}\r\n\r\n";
+        private const string headerFormat = "{0} {1} HTTP/1.0\r\nContent-Length: {2}\r\nX-Client-Computer-Name: {3}\r\n\r\n";
 
 
 
@@ -124,7 +124,7 @@ namespace Briraria.Carma.Cryptography.Client.CarmaRequest
             requestStream.Seek(0, SeekOrigin.Begin);
 
             var header = string.Format(
-                CarmaPipeRequest.headerFromat,
+                CarmaPipeRequest.headerFormat,
                 this.Method,
                 '/' + localUrl,
                 requestStream.Length,

@@ -30,7 +30,7 @@ namespace Briraria.Carma.Cryptography.Client.CarmaRequest
             {
                 return new CarmaSMemRequest(url);
             }
-            else if (url.IndexOf("://") == -1)
+            else if (url.IndexOf(AddressParser.ProtocolSeparator) == -1)
             {
                 return new CarmaPipeRequest("pipe://" + url);
             }
