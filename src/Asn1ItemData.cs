@@ -1,7 +1,7 @@
 /*
  * Holds the fields of one parsed ASN.1 element: its tag class, constructed flag and tag number, a
  * display name, the header and content lengths, and both the whole encoded element and its content
- * bytes. It is a plain property bag, and no code shown here fills or checks these values.
+ * bytes. It is a plain property bag, and nothing in the library fills or checks these values.
  */
 namespace Briraria.Carma.Cryptography
 {

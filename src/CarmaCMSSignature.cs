@@ -203,9 +203,7 @@ namespace Briraria.Carma.Cryptography
         public CarmaCMSSignature(SignInfo signInfo, CarmaCryptoServiceContext cryptoContext = null)
             : this(cryptoContext)
         {
-            // Convert.ToString returns a null SignId as null, so the container can still detect an
-            // empty ID and assign its own.
-            Id = Convert.ToString(signInfo.SignId);
+            Id = signInfo.SignId;
             URI = signInfo.Uri;
             Comment = signInfo.Comment;
             IsValid = signInfo.VerifyResult.IsSignValid;
@@ -220,7 +218,7 @@ namespace Briraria.Carma.Cryptography
             // ToList copies the extensions into a new list; a null Extensions array on the
             // SignInfo throws here.
             Extensions = signInfo.Extensions.ToList();
-            Certificate = new CarmaX509Certificate(signInfo.SignCert.CertId, (CarmaX509Store)null, context);
+            Certificate = new CarmaX509Certificate(signInfo.SignCert.CertId, null, context);
         }
 
         /// <summary>

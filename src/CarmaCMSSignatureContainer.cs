@@ -26,7 +26,7 @@ namespace Briraria.Carma.Cryptography
         public const string SigValidString = "DONE Valid";
 
         /// <summary>
-        /// 簽章成功字串值
+        /// 憑證有效字串值
         /// </summary>
         public const string CertValidString = "Valid";
 
@@ -93,11 +93,6 @@ namespace Briraria.Carma.Cryptography
                 return Signatures != null && Signatures.Count > 0;
             }
         }
-
-        /// <summary>
-        /// 技術驗證資訊
-        /// </summary>
-        private string technicalVerifyResult;
 
         /// <summary>
         /// 創建 CARMA CMS 簽章容器實例

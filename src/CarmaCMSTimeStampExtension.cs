@@ -22,7 +22,7 @@ namespace Briraria.Carma.Cryptography
         /// <summary>
         /// 標誌UTC時間
         /// </summary>
-        private const string strUTCToken = "UtcTime";
+        private const string utcTimeToken = "UtcTime";
 
         /// <summary>
         /// 標誌時戳值
@@ -137,7 +137,7 @@ namespace Briraria.Carma.Cryptography
                             // value, which stops the whole extension parse.
                             this.LocalTime = DateTime.Parse(value);
                             break;
-                        case strUTCToken:
+                        case utcTimeToken:
                             this.UTCTime = DateTime.Parse(value);
                             break;
                         case tsaToken:

@@ -33,7 +33,7 @@ namespace Briraria.Carma.Cryptography
         /// <param name="data">要被加密的資料</param>
         /// <param name="senderCertId">發送方簽章憑證識別碼</param>
         /// <param name="recipientCertId">接收方加密憑證識別碼</param>
-        /// <returns>返回加密後的資料，若失敗則拋出 <see cref="CarmaCryptoException"/>異常</returns>
+        /// <returns>返回加密後的資料，若失敗則拋出 <see cref="CarmaServiceException"/>異常</returns>
         public byte[] EncryptData(byte[] data, string senderCertId, string recipientCertId)
         {
             // The single ID is wrapped in a one-element array, so both overloads reach the same
@@ -47,7 +47,7 @@ namespace Briraria.Carma.Cryptography
         /// <param name="data">要被加密的資料</param>
         /// <param name="senderCertId">發送方簽署憑證識別碼</param>
         /// <param name="recipientCertIds">多個接收方憑證識別碼</param>
-        /// <returns>返回加密後的資料，若失敗則拋出 <see cref="CarmaCryptoException"/>異常</returns>
+        /// <returns>返回加密後的資料，若失敗則拋出 <see cref="CarmaServiceException"/>異常</returns>
         public byte[] EncryptData(byte[] data, string senderCertId, string[] recipientCertIds)
         {
             return context.CarmaClient.Encrypt(data, senderCertId, recipientCertIds);
@@ -58,7 +58,7 @@ namespace Briraria.Carma.Cryptography
         /// </summary>
         /// <param name="encData">已加密的資料</param>
         /// <param name="recipientCertId">接收方憑證識別碼</param>
-        /// <returns>返回解密後的資料，若失敗則拋出 <see cref="CarmaCryptoException"/>異常</returns>
+        /// <returns>返回解密後的資料，若失敗則拋出 <see cref="CarmaServiceException"/>異常</returns>
         public byte[] DecryptData(byte[] encData, string recipientCertId)
         {
             return context.CarmaClient.Decrypt(encData, recipientCertId);

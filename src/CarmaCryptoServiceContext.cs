@@ -167,7 +167,7 @@ namespace Briraria.Carma.Cryptography
         {
             // The log mode is written by enum name and the ratio in the invariant number format;
             // with default settings the prefix ends LOGMODE="NO";GSAR=2;.
-            var url = string.Format("SERVER=\"{0}\";LOGFILE=\"{1}\";LOGMODE=\"{2}\";GSAR={3};", ServerAddress, LogFile, Enum.GetName(typeof(CarmaCryptoServiceLogMode), LogMode), GraphSignExtensionInitialImageRatio.ToString(CultureInfo.InvariantCulture));
+            var initString = string.Format("SERVER=\"{0}\";LOGFILE=\"{1}\";LOGMODE=\"{2}\";GSAR={3};", ServerAddress, LogFile, Enum.GetName(typeof(CarmaCryptoServiceLogMode), LogMode), GraphSignExtensionInitialImageRatio.ToString(CultureInfo.InvariantCulture));
             // A configured image file that does not exist is cleared in the field itself, so later
             // Init calls also drop that path.
             if (!string.IsNullOrEmpty(GraphSignExtensionInitialImageFile) && !File.Exists(GraphSignExtensionInitialImageFile))
@@ -178,23 +178,23 @@ namespace Briraria.Carma.Cryptography
             // The TSP_URL entry appears only when a timestamp address is set.
             if (!string.IsNullOrEmpty(TSPServerAddress))
             {
-                url += string.Format("TSP_URL=\"{0}\";", TSPServerAddress);
+                initString += string.Format("TSP_URL=\"{0}\";", TSPServerAddress);
             }
 
             // GSSILENT is added only when the image dialog is turned off.
             if (!ShowGraphSignExtensionDilog)
             {
-                url += string.Format("GSSILENT=TRUE;");
+                initString += "GSSILENT=TRUE;";
             }
 
             if (!string.IsNullOrEmpty(GraphSignExtensionInitialImageFile) && File.Exists(GraphSignExtensionInitialImageFile))
             {
-                url += string.Format("GSIMAGE=\"{0}\";", GraphSignExtensionInitialImageFile);
+                initString += string.Format("GSIMAGE=\"{0}\";", GraphSignExtensionInitialImageFile);
             }
 
             // CLIENT_ID is always the last entry.
-            url += string.Format("CLIENT_ID=\"{0}\";", clientId);
-            return url;
+            initString += string.Format("CLIENT_ID=\"{0}\";", clientId);
+            return initString;
         }
 
         /// <summary>

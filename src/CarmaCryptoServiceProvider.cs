@@ -13,11 +13,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 
-/// <summary>
-///  Класс CarmaCryptoServiceProvider определяет криптографическую службу КриптоАрмЪ.
-///  Инкапсулирует в себе все классы, необходимые для реализации некоторых механизмов
-///  подписи, проверки подписи и т.д.
-/// </summary>
 namespace Briraria.Carma.Cryptography
 {
     /// <summary>

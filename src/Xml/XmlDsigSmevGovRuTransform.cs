@@ -50,15 +50,14 @@ namespace Briraria.Carma.Cryptography.Xml
 			}
 			if (obj is XmlNodeList)
 			{
-				this.document = new XmlDocument();
-				XmlNode newChild = this.document.CreateElement("root");
-				this.document.AppendChild(newChild);
+				XmlNode rootElement = this.document.CreateElement("root");
+				this.document.AppendChild(rootElement);
 				foreach (XmlNode node in (obj as XmlNodeList))
 				{
-					XmlNode newChild2 = this.document.ImportNode(node, true);
-					newChild.AppendChild(newChild2);
+					XmlNode importedNode = this.document.ImportNode(node, true);
+					rootElement.AppendChild(importedNode);
 				}
-				this._targetParentNode = newChild;
+				this._targetParentNode = rootElement;
 				return;
 			}
 			if (obj is Stream)
@@ -132,17 +131,17 @@ namespace Briraria.Carma.Cryptography.Xml
 				return;
 			}
 			//Назначение нового если нет
-			string newNsAtt=LookupKey(currentNsDictionary, node.NamespaceURI);
-			if (string.IsNullOrEmpty(newNsAtt) || !newNsAtt.StartsWith("ns"))
+			string existingPrefix=LookupKey(currentNsDictionary, node.NamespaceURI);
+			if (string.IsNullOrEmpty(existingPrefix) || !existingPrefix.StartsWith("ns"))
 			{
-				string assignedNsAtt = $"ns{nsCounter}";
-				currentNsDictionary.Add(assignedNsAtt, node.NamespaceURI);
-				if (!string.IsNullOrEmpty(newNsAtt))
+				string newPrefix = $"ns{nsCounter}";
+				currentNsDictionary.Add(newPrefix, node.NamespaceURI);
+				if (!string.IsNullOrEmpty(existingPrefix))
 				{
 					//Здесь все намеспейсы, так как более глубокие могут их переопределить
-					nsOldNsDictionary.Add(newNsAtt, node.NamespaceURI);
+					nsOldNsDictionary.Add(existingPrefix, node.NamespaceURI);
 				}
-				(node as XmlElement).SetAttribute($"xmlns:{assignedNsAtt}", node.NamespaceURI);
+				(node as XmlElement).SetAttribute($"xmlns:{newPrefix}", node.NamespaceURI);
 				nsCounter++;
 			}
 			node.Prefix = LookupKey(currentNsDictionary, node.NamespaceURI);
@@ -244,8 +243,8 @@ namespace Briraria.Carma.Cryptography.Xml
 					string s2 = y.Name;
 					int n1 = s1.Length;
 					int n2 = s2.Length;
-					int min = n1 > n2 ? n1 : n2;
-					for (int i = 0; i < min; i++)
+					int maxLength = n1 > n2 ? n1 : n2;
+					for (int i = 0; i < maxLength; i++)
 					{
 						if (i > (s1.Length - 1))
 						{
