@@ -67,30 +67,30 @@ namespace Briraria.Carma.Cryptography.Client {
         }
 
         public void GetLocalhostUrl() {
-            string protocol = string.Empty, host = string.Empty, port = string.Empty, path = string.Empty;
+            string protocol = string.Empty, address = string.Empty, hostName = string.Empty, path = string.Empty;
             string portStr = "";
             if (_url.Contains(AddressParser.ProtocolSeparator))   // значит, присутствует протокол
             {
                 protocol = _url.Split(new char[] { ':' })[0];
-                host = _url.Substring(protocol.Length + AddressParser.ProtocolSeparator.Length);
-                if (host.Contains("/")) // значит, присутствует path
+                address = _url.Substring(protocol.Length + AddressParser.ProtocolSeparator.Length);
+                if (address.Contains("/")) // значит, присутствует path
                 {
-                    port = host.Split(new char[] { '/' })[0];
-                    path = host.Substring(port.Length);
+                    hostName = address.Split(new char[] { '/' })[0];
+                    path = address.Substring(hostName.Length);
                 }
                 else {
-                    port = host;
+                    hostName = address;
                     path = "/";
                 }
-                if (port.Contains(":")) // значит, указан порт (если не указан, то будет использоваться либо 80-й, либо 443-й порт)
+                if (hostName.Contains(":")) // значит, указан порт (если не указан, то будет использоваться либо 80-й, либо 443-й порт)
                 {
-                    string[] portStrArr = port.Split(new char[] { ':' });
-                    port = portStrArr[0];
-                    portStr = portStrArr[1];
+                    string[] hostAndPort = hostName.Split(new char[] { ':' });
+                    hostName = hostAndPort[0];
+                    portStr = hostAndPort[1];
                 }
             }
-            var isLocalUrl = (port == "localhost" || port == "127.0.0.1") && (!protocol.StartsWith("http") || string.IsNullOrEmpty(portStr)); // для http-протокола также важно присутствие порта
-            if (string.IsNullOrEmpty(host) || isLocalUrl) {
+            var isLocalUrl = (hostName == "localhost" || hostName == "127.0.0.1") && (!protocol.StartsWith("http") || string.IsNullOrEmpty(portStr)); // для http-протокола также важно присутствие порта
+            if (string.IsNullOrEmpty(address) || isLocalUrl) {
                 if (string.IsNullOrEmpty(protocol))
                     protocol = "http";
                 try {
